@@ -1,5 +1,4 @@
 using VelreRa.DB;
-using VelreRa.Interfaces;
 using log4net;
 using System;
 using System.Diagnostics;

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
-using static VelreRaLog.BeldevelCTIServiceLog.LogWS;
-using static VelreRa.services.VelreRaService;
+using static VelreRa.VelreRaLog.BeldevelCTIServiceLog.LogWS;
 using System.Dynamic;
 using Newtonsoft.Json;
 
@@ -23,13 +22,11 @@ namespace VelreRa.Nice
             {
                 type = input.type;
 
-                // Answer acts on the SessionID field, while the other call actions here use
-                // ActiveSessionId.
                 NiceFunctions AgentFunct = new NiceFunctions(api_endpoint);
                 // A new token is requested on every call. No token is cached between requests.
                 string token_nice = AgentFunct.GetToken(token_endpoint);
                 // ancwer
-                bool s = AgentFunct.Answer(token_nice, SessionID, ContactId);
+                bool s = AgentFunct.Answer(token_nice, ActiveSessionId, ContactId);
                 // Only a true result from Answer gives status "0". A false result gives "-1" with
                 // the same type, so the desktop can match the reply to the request either way.
                 if (s == true)

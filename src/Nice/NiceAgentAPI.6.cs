@@ -1,12 +1,7 @@
 using System;
 using log4net;
-using VelreRa.Class;
-using Class;
-using VelreRa.Model;
-using BelvaRioSDK.Rest;
 using System.Net.Http;
 using VelreRa.Properties;
-using BelvaRioSDK.ServiceCTI;
 using System.Threading.Tasks;
 using System.Collections.Specialized;
 using Newtonsoft.Json;

@@ -13,10 +13,10 @@ using System.Runtime.Serialization.Json;
 using System.Web.Hosting;
 
 using VelreRa.DB;
-using VelreRaLog;
-using static VelreRa.Utils;
+using static VelreRa.VelreRaLog;
 using Newtonsoft.Json;
 using VelreRa.Nice;
+using VelreRa.Avaya;
 
 namespace VelreRa.Nice
 {
@@ -205,7 +205,7 @@ namespace VelreRa.Nice
                             string strjson = r.ReadToEnd();
 
                             var converter = new Newtonsoft.Json.Converters.ExpandoObjectConverter();
-                            Config config = JsonConvert.DeserializeObject<Config>(strjson, converter);
+                            ConfigAvaya config = JsonConvert.DeserializeObject<ConfigAvaya>(strjson, converter);
                             foreach (MatrizTransf objMatrizTransf in config.MatrizTransf)
                             {
                                 // Entries from the file carry only destino and id, with no type or
@@ -645,6 +645,7 @@ namespace VelreRa.Nice
                                                 this.Dispositions = "[" + this.Dispositions + "]";
                                                 data["Dispositions"] = this.Dispositions;                                                
                                                 string strSend = Jsonsend("OnDeliveredChat", data);
+                                                strSend = strSend.Replace("\"[{", "[{").Replace("}]\"", "}]");
                                                 log(strSend, "Debug");
                                                 callback.Send(CreateMessage(strSend));
                                             });                                            

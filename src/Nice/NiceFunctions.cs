@@ -322,9 +322,8 @@ namespace VelreRa.Nice
 
             try
             {
-                // The host is fixed here rather than taken from api_endpoint, so these calls
-                // ignore the configured endpoint.
-                string strNiceURLAPI = "https://api-na1.niceincontact.com/" + Properties.Settings.Default.URLNiceAPInew;
+                // The host comes from the URLNiceAPIHost setting rather than from api_endpoint.
+                string strNiceURLAPI = Properties.Settings.Default.URLNiceAPIHost + Properties.Settings.Default.URLNiceAPInew;
                 string strQueryAgents = "security-profiles/" + securityProfileId;
 
                 var strURLResult = MakeRequest(strNiceURLAPI, "GET", strQueryAgents, null, token);
@@ -347,7 +346,7 @@ namespace VelreRa.Nice
 
             try
             {
-                string strNiceURLAPI = "https://api-na1.niceincontact.com/" + Properties.Settings.Default.URLNiceAPInew;
+                string strNiceURLAPI = Properties.Settings.Default.URLNiceAPIHost + Properties.Settings.Default.URLNiceAPInew;
                 string strQueryAgents = "campaigns/" + campaignId + "/skills";
 
                 var strURLResult = MakeRequest(strNiceURLAPI, "GET", strQueryAgents, null, token);
