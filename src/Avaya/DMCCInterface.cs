@@ -2,7 +2,7 @@ using Avaya.ApplicationEnablement.DMCC;
 using VelreRa.AESHelper;
 using VelreRa.DB;
 using VelreRa.Properties;
-using VelreRaLog;
+using static VelreRa.VelreRaLog;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

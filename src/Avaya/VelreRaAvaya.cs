@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Converters;
 using System.Net.Sockets;
-using VelreRaLog;
+using static VelreRa.VelreRaLog;
 using VelreRa.DB;
 using VelreRa.Avaya;
 using System.Threading.Tasks;
@@ -59,13 +59,13 @@ namespace VelreRa.Avaya
             // Only the text after "id=" is logged as the session tag. For "ws?id=ab12" this logs
             // "ab12". If "id=" is absent or at position 0, the tag is empty.
             if (SessionID.IndexOf("id=") > 0) SessionIDx = SessionID.Substring(SessionID.IndexOf("id=") + 3, SessionID.Length - (SessionID.IndexOf("id=") + 3));
-            BettaCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + SessionIDx + "]" + logMessagex, "Debug");
+            BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + SessionIDx + "]" + logMessagex, "Debug");
         }
         public IWebSocketServiceCallback callback = null;    
 
         private string strStatusOnGetAgentState { get; set; } = "";
         private string strStatusOnGetAgentStateAfter { get; set; } = "";
-        private BettaDB objDB = new BettaDB();  
+        private BeldevelDB objDB = new BeldevelDB();  
 
         /*  CTI Functions Public */
         #region CTI
@@ -145,8 +145,8 @@ namespace VelreRa.Avaya
             {
                 if (!isRunning)
                 {
-                    atimerevt.Stop();
-                    atimerevt.Dispose();
+                    ((System.Timers.Timer)source).Stop();
+                    ((System.Timers.Timer)source).Dispose();
                     return;
                 }
                 else callback.Send(CreateMessage(Jsonsend("OnKeepAlive", new NameValueCollection { { "AgentID", AgentID.ToString() } })));
@@ -583,13 +583,13 @@ namespace VelreRa.Avaya
                 int resultado = DMCCClient.DMCCConference();
                 if (resultado == 0)
                 {
-                    string retorno = Jsonreturn("0", functiontype, functiontype + ">> Extension [" + Extension + "]");
+                    string retorno = Jsonreturn("0", functiontype + ">> Extension [" + Extension + "]", functiontype);
                     return retorno;
                 }
                 else
                 {
                     log("Error " + functiontype);
-                    string retorno = Jsonreturn("-1", functiontype, functiontype + ">> Extension [" + Extension + "]");
+                    string retorno = Jsonreturn("-1", functiontype + ">> Extension [" + Extension + "]", functiontype);
                     return retorno;
                 }
             }
@@ -951,7 +951,7 @@ namespace VelreRa.Avaya
                                 // The context is fetched synchronously for each delivered or
                                 // established event, so a slow context server delays forwarding of
                                 // this event.
-                                String jsonContext = BettaDB.MakeRequest(serverContext, "GET", pathContext + UniqueID, null, null);
+                                String jsonContext = BeldevelDB.MakeRequest(serverContext, "GET", pathContext + UniqueID, null, null);
                                 if (!String.IsNullOrEmpty(jsonContext))
                                 {
                                     // The context is inserted before the final character, which
@@ -980,7 +980,7 @@ namespace VelreRa.Avaya
                 {
                     // A separate thread saves the established call so the database write does not
                     // hold up event handling.
-                    new Thread(UpdateSessionDB).Start(new UpdateSessionParameters { AgentID = AgentID, CTI = CTI, SessionID = SessionID, message = jsonout });
+                    new Thread(UpdateSessionDB).Start(new UpdateSessionParameters { AgentID = AgentID, CTI = CTI, SessionID = SessionID, CallID = CallID, message = jsonout });
                 }
 
                 if (type == "OnGetAgentState")
