@@ -1,7 +1,7 @@
 using VelreRa.AESHelper;
 using VelreRa.MODEL;
 using VelreRa.Properties;
-using VelreRaLog;
+using static VelreRa.VelreRaLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
@@ -88,7 +88,7 @@ namespace VelreRa.DB
                                 string sql;
                                 List<string> values = new List<string>();
 
-                                conn.Open();
+                                if (conn.State != ConnectionState.Open) conn.Open();
 
                                 NpgsqlCommand command;
 
@@ -103,7 +103,7 @@ namespace VelreRa.DB
                                         Thread.Sleep(1000);
                                         var srv = Entities.inicia;
                                         int r = srv.LoadJobEx(VelreRa.Properties.Settings.Default.JobAccess, 2, 3, "", "");
-                                        SessionRemove(VelreRa.Services.BeldevelCTIServices.User, sessionID, CTI);
+                                        SessionRemove(AgentID, sessionID, CTI);
                                     }
 
                                     string valColumn = col.Value.ToString();
@@ -137,7 +137,7 @@ namespace VelreRa.DB
                                 vals += ", @p" + values.Count;
                                 values.Add(Call_ID);
 
-                                cols += ", \"Call_ID\" ";
+                                cols += ", \"Call_ID\") ";
                                 vals += ")";
 
                                 sql = cols + vals + valsup;
@@ -166,7 +166,7 @@ namespace VelreRa.DB
                             }
                             else if (CTI == "COD_PROESA_COM_SCRIPT") //apagar a tag "Script" do Jsonsql
                             {
-                                string script_json = entity.Value.ToString();
+                                string script_json = JsonConvert.SerializeObject(entity.Value);
 
                                 using (var connp = new NpgsqlConnection(connString))
                                 {
@@ -206,7 +206,7 @@ namespace VelreRa.DB
 
                                     vals += ", @p" + values.Count;
                                     values.Add(Call_ID);
-                                    cols += ", \"Call_ID\" ";
+                                    cols += ", \"Call_ID\") ";
 
                                     vals += ")";
 
@@ -231,6 +231,14 @@ namespace VelreRa.DB
             {
                 BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] UpdateSessionDBErr >> Login ID: " + AgentID + " - " + sessionID + " - " + CTI + " " + updatedbErr.Message.ToString(), "Debug");
             }
+        }
+
+        /// <summary>
+        /// Releases the instance's own connection.
+        /// </summary>
+        private void cleanDB()
+        {
+            conn.Dispose();
         }
 
         private static NpgsqlCommand CreateCommand(string sql, NpgsqlConnection connection, List<string> values)
