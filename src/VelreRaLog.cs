@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Web;
-using VelreRa.Nice.Entities;
 using System.Runtime.Serialization;
 
 namespace VelreRa
