@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avaya.ApplicationEnablement.DMCC;
 using Newtonsoft.Json;
+using Npgsql;
 using VelreRa.Avaya;
 using VelreRa.Properties;
 using Xunit;
@@ -112,6 +113,27 @@ namespace VelreRa.Tests
             return m;
         }
 
+        /// <summary>The proesa row UpdateSessionDB saved for an OnEstablished frame, once it holds that UUI and called device; null after 5 s.</summary>
+        private static Dictionary<string, string> Saved(string established, string uui, string calledDevice)
+        {
+            var sw = Stopwatch.StartNew();
+            using (var conn = new NpgsqlConnection("Host=127.0.0.1;Username=velrera;Password=velrera;Database=velrera"))
+            using (var cmd = new NpgsqlCommand("SELECT row_to_json(p)::text, (SELECT count(*) FROM proesa WHERE \"Call_ID\" = @id) FROM proesa p WHERE \"Call_ID\" = @id AND \"UUI\" = @uui AND \"CalledDeviceId\" = @dev", conn))
+            {
+                conn.Open();
+                cmd.Parameters.AddWithValue("id", JsonConvert.DeserializeObject<Dictionary<string, object>>(established)["CallID"].ToString());
+                cmd.Parameters.AddWithValue("uui", uui);
+                cmd.Parameters.AddWithValue("dev", calledDevice);
+                do
+                {
+                    using (var r = cmd.ExecuteReader())
+                        if (r.Read()) { Assert.Equal(1L, r.GetInt64(1)); return JsonConvert.DeserializeObject<Dictionary<string, string>>(r.GetString(0)); }
+                    Thread.Sleep(50);
+                } while (sw.ElapsedMilliseconds < 5000);
+            }
+            return null;
+        }
+
         private static void HangUp(AvayaAgent x)
         {
             int m = x.Mark();
@@ -169,8 +191,9 @@ namespace VelreRa.Tests
             try
             {
                 m = A.Mark();
-                Assert.True(AesStandIn.OfferCall("2001", Customer, "pedido=7"));
-                string delivered = A.Wait(m, "\"type\":\"OnDelivered\"", "\"ANI\":\"" + Customer + "\"", "\"CalledDeviceId\":\"2001\"", "\"UUI\":\"pedido=7\"");
+                string uui = "pedido=" + DateTime.Now.Ticks % 1000000000;
+                Assert.True(AesStandIn.OfferCall("2001", Customer, uui));
+                string delivered = A.Wait(m, "\"type\":\"OnDelivered\"", "\"ANI\":\"" + Customer + "\"", "\"CalledDeviceId\":\"2001\"", "\"UUI\":\"" + uui + "\"");
                 Assert.NotNull(delivered);
                 Assert.Contains("\"Context\":{", delivered);
                 Assert.Contains("C-1001", delivered);
@@ -179,8 +202,15 @@ namespace VelreRa.Tests
                     Assert.NotNull(A.Wait(m, "OnGetAgentState", "\"CallState\":\"alerting\"", "\"CanAnswer\":\"True\""));
                     Assert.Contains(Ok("answer"), A.Do("answer"));
                 }
-                Assert.NotNull(A.Wait(m, "\"type\":\"OnEstablished\"", "\"UUI\":\"pedido=7\"", "\"DisplayInfo\":\"Receptiva " + Customer + "\""));
+                string established = A.Wait(m, "\"type\":\"OnEstablished\"", "\"UUI\":\"" + uui + "\"", "\"DisplayInfo\":\"Receptiva " + Customer + "\"");
+                Assert.NotNull(established);
                 Assert.NotNull(A.Wait(m, "OnGetAgentState", "\"talkState\":\"OnCall\"", "\"CallState\":\"connected\"", "\"CanTransfer\":\"True\""));
+                // The established call is saved as its proesa row, the context as JSON text.
+                var row = Saved(established, uui, "2001");
+                Assert.NotNull(row);
+                Assert.Equal(Customer, row["ANI"]);
+                Assert.Equal(JsonConvert.DeserializeObject<Dictionary<string, object>>(established)["UCID"], row["UCID"]);
+                Assert.Contains("C-1001", JsonConvert.DeserializeObject<Dictionary<string, object>>(row["Context"]).Values.Select(v => v.ToString()));
             }
             finally { Settings.Default.Reload(); }
             HangUp(A);
@@ -227,13 +257,17 @@ namespace VelreRa.Tests
         [Fact]
         public void A9_SingleStepTransferToAnotherAgent()
         {
-            Connected(A);
+            string uui = "pedido=" + DateTime.Now.Ticks % 1000000000;
+            Connected(A, uui);
             int a = A.Mark(), b = B.Mark();
             Assert.Contains(Ok("transfercall"), A.Do("transfercall", ",\"toaddress\":\"2002\""));
             Assert.NotNull(A.Wait(a, "\"type\":\"OnTransferred\""));
             Assert.NotNull(B.Wait(b, "\"type\":\"OnDelivered\"", "\"ANI\":\"" + Customer + "\""));
             B.Do("answer");
-            Assert.NotNull(B.Wait(b, "\"type\":\"OnEstablished\"", "\"UUI\":\"pedido=7\""));
+            string established = B.Wait(b, "\"type\":\"OnEstablished\"", "\"UUI\":\"" + uui + "\"");
+            Assert.NotNull(established);
+            // Established again at agent B, the call's one proesa row is updated.
+            Assert.NotNull(Saved(established, uui, "2002"));
             HangUp(B);
         }
 

@@ -980,7 +980,7 @@ namespace VelreRa.Avaya
                 {
                     // A separate thread saves the established call so the database write does not
                     // hold up event handling.
-                    new Thread(UpdateSessionDB).Start(new UpdateSessionParameters { AgentID = AgentID, CTI = CTI, SessionID = SessionID, CallID = CallID, message = jsonout });
+                    new Thread(UpdateSessionDB).Start(new UpdateSessionParameters { AgentID = AgentID, CTI = CTI, SessionID = SessionID, CallID = CallID, message = "{\"proesa\":" + jsonout + "}" });
                 }
 
                 if (type == "OnGetAgentState")

@@ -106,7 +106,7 @@ namespace VelreRa.DB
                                         SessionRemove(AgentID, sessionID, CTI);
                                     }
 
-                                    string valColumn = col.Value.ToString();
+                                    string valColumn = col.Value is ExpandoObject ? JsonConvert.SerializeObject(col.Value) : col.Value.ToString();
                                     string paramName = "@p" + values.Count;
                                     values.Add(valColumn);
                                     vals += paramName + ",";
