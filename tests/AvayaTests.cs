@@ -117,7 +117,7 @@ namespace VelreRa.Tests
         private static Dictionary<string, string> Saved(string established, string uui, string calledDevice)
         {
             var sw = Stopwatch.StartNew();
-            using (var conn = new NpgsqlConnection("Host=127.0.0.1;Username=velrera;Password=velrera;Database=velrera"))
+            using (var conn = new NpgsqlConnection(DataTests.Db))
             using (var cmd = new NpgsqlCommand("SELECT row_to_json(p)::text, (SELECT count(*) FROM proesa WHERE \"Call_ID\" = @id) FROM proesa p WHERE \"Call_ID\" = @id AND \"UUI\" = @uui AND \"CalledDeviceId\" = @dev", conn))
             {
                 conn.Open();

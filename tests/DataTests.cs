@@ -14,7 +14,7 @@ namespace VelreRa.Tests
 {
     public class DataTests : IDisposable
     {
-        const string Db = "Host=127.0.0.1;Username=velrera;Password=velrera;Database=velrera";
+        internal const string Db = "Host=127.0.0.1;Username=velrera;Password=velrera;Database=velrera";
 
         /// <summary>The proesa row of a call as column -> text, null when there is none.</summary>
         static Dictionary<string, string> Row(string callId)
