@@ -44,7 +44,8 @@ namespace VelreRa
 
 
             //Verifca Avaya
-            if (!Connect(AESSERVER, Convert.ToInt32(AESPORT)))
+            int aesport;
+            if (!int.TryParse(AESPORT, out aesport) || !Connect(AESSERVER, aesport))
             {
                 EventLog.WriteEntry("VelreRa", "AES [" + AESSERVER + "] Port [" + AESPORT + "]  is invalid or entered incorrectly!", EventLogEntryType.Error);
                 throw new InvalidOperationException("AES [" + AESSERVER + "] Port [" + AESPORT + "]  is invalid or entered incorrectly!");
@@ -86,7 +87,7 @@ namespace VelreRa
 
         /// <summary>
         /// Returns true only when server is a literal IP and a TCP connection opens; host names
-        /// never connect, and socket errors give false.
+        /// never connect, and socket errors or a port out of range give false.
         /// </summary>
         bool Connect(String server, int port)
         {
@@ -112,12 +113,15 @@ namespace VelreRa
             catch (SocketException e)
             {
             }
+            catch (ArgumentOutOfRangeException e)
+            {
+            }
             return result;
         }
 
         /// <summary>
         /// Writes RemoteConfig.json and RemoteConfig2nd.json with identical content into targetdir;
-        /// errors are only logged, so the install continues without them.
+        /// errors are logged and stop the install.
         /// </summary>
         void ConfigParameters()
         {
@@ -247,6 +251,7 @@ namespace VelreRa
             catch (Exception ex)
             {
                 EventLog.WriteEntry("VelreRa", "InstallerVelreRa Error" + ex.Message, EventLogEntryType.Error);
+                throw;
             }
         }
 

@@ -241,7 +241,7 @@ namespace VelreRa
                         str = str + queryString["Instance"].ToString();
                           Instance = queryString["Instance"].ToString();
 
-                          if (Instance.ToUpper() == "AVAYA")
+                          if (Instance.ToUpper() == "AVAYA" && CTIAvaya == null)
                           {
                               CTIAvaya = new VelreRa.Avaya.VelreRaAvaya();
 
@@ -279,7 +279,7 @@ namespace VelreRa
                           }
                           // Compared with separate ifs, so an Instance value matching neither name
                           // leaves both back ends null.
-                          if (Instance.ToUpper() == "NICE")
+                          if (Instance.ToUpper() == "NICE" && CTINice == null)
                           {
 
                               CTINice = new VelreRa.Nice.NiceAgentAPI();
@@ -343,12 +343,16 @@ namespace VelreRa
                 operationContext.Channel.Opened -= Channel_Opened;
                 operationContext.Channel.Closed -= Channel_Closed;
 
-                // Only the Nice back end is released here; an Avaya back end is left for
-                // Channel_Closed.
-                if (Instance != null && Instance.ToUpper() == "NICE")
+                // Channel_Closed is detached above, so the back end is released here.
+                if (Instance != null && Instance.ToUpper() == "AVAYA" && CTIAvaya != null)
+                {
+                    CTIAvaya.VelreRaUnAvaya();
+                    CTIAvaya = null;
+                }
+                if (Instance != null && Instance.ToUpper() == "NICE" && CTINice != null)
                 {                    
-                    CTINice.UnNiceAgentAPI();
                     CTINice.isRunning = false;
+                    CTINice.UnNiceAgentAPI();
                     CTINice = null;
                 }
 

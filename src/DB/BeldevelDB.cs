@@ -152,9 +152,11 @@ namespace VelreRa.DB
                                 }
                                 catch (Exception ex)
                                 {
+                                    BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] UpdateSessionDB insert " + ex.Message, "Debug");
                                     var encoding = Encoding.GetEncoding("UTF-8");
                                     byte[] arrValue = encoding.GetBytes(Call_ID);
                                     Call_ID = Encoding.UTF8.GetString(arrValue, 0, arrValue.Length);
+                                    values[values.Count - 1] = Call_ID;
                                     
                                     sql = cols + vals + valsup;
 
@@ -339,9 +341,11 @@ namespace VelreRa.DB
                                     System.Net.SecurityProtocolType.Tls12;
 
             string returnValue = "";
+            HttpClient client = null;
+            HttpResponseMessage task = null;
             try
             {
-                var client = new HttpClient();
+                client = new HttpClient();
                 var handler = new HttpClientHandler();
                 client.Timeout = Timeout.InfiniteTimeSpan;
                 if (!string.IsNullOrEmpty(VelreRa.Properties.Settings.Default.ProxyIP))
@@ -363,7 +367,7 @@ namespace VelreRa.DB
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 if (!string.IsNullOrEmpty(postParams)) message.Content = new StringContent(postParams, Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(token)) message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                var task = client.SendAsync(message).Result;
+                task = client.SendAsync(message).Result;
 
                 if ((task.StatusCode != HttpStatusCode.OK) && task.StatusCode != HttpStatusCode.Accepted && task.StatusCode != HttpStatusCode.NoContent)
                 {
@@ -381,6 +385,11 @@ namespace VelreRa.DB
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("MakeRequest [" + route + "]" + ex.Message, "Error");
+            }
+            finally
+            {
+                task?.Dispose();
+                client?.Dispose();
             }
             return returnValue;
         }
