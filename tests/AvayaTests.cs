@@ -26,7 +26,9 @@ namespace VelreRa.Tests
         public readonly string Id, Ext;
         public AvayaAgent(string id, string ext) { Id = id; Ext = ext; Avaya.callback = this; }
 
-        public void Send(Message message) { lock (frames) frames.Add(Encoding.UTF8.GetString(message.GetBody<byte[]>())); }
+        /// <summary>Set when the browser's connection is gone: sending then fails.</summary>
+        public bool Dropped;
+        public void Send(Message message) { if (Dropped) throw new System.ServiceModel.CommunicationException("dropped"); lock (frames) frames.Add(Encoding.UTF8.GetString(message.GetBody<byte[]>())); }
         public int Mark() { lock (frames) return frames.Count; }
 
         /// <summary>The first frame from index <paramref name="from"/> on holding every text, or null after the timeout.</summary>
@@ -163,6 +165,20 @@ namespace VelreRa.Tests
             Assert.NotNull(d.Wait(m, "OnGetAgentState", "\"agentState\":\"Logoff\"", "\"CanLogin\":\"True\"", "\"CanLogout\":\"False\""));
         }
 
+        /// <summary>A2 when the browser is gone: the keepalive's failed send logs the agent out and frees the extension.</summary>
+        [Fact]
+        public void A2_DroppedBrowserIsLoggedOutByTheKeepAlive()
+        {
+            var d = new AvayaAgent("1006", "2006");
+            Assert.Contains(Ok("login"), d.Login());
+            d.Dropped = true;
+            Thread.Sleep(12000);
+            var again = new AvayaAgent("1006", "2006");
+            Assert.Contains(Ok("login"), again.Login());
+            Assert.NotNull(again.Wait(0, "\"type\":\"OnAgentLogged\"", "\"AgentID\":\"1006\""));
+            Assert.Contains(Ok("logout"), again.Do("logout"));
+        }
+
         [Fact]
         public void A3_A4_ReadyAndPauseChangeTheToolbar()
         {
@@ -191,10 +207,11 @@ namespace VelreRa.Tests
             try
             {
                 m = A.Mark();
-                string uui = "pedido=" + DateTime.Now.Ticks % 1000000000;
+                string uui = "pedido=" + DateTime.Now.Ticks % 1000000000 + ";obs=\"vip\"", json = uui.Replace("\"", "\\\"");
                 Assert.True(AesStandIn.OfferCall("2001", Customer, uui));
-                string delivered = A.Wait(m, "\"type\":\"OnDelivered\"", "\"ANI\":\"" + Customer + "\"", "\"CalledDeviceId\":\"2001\"", "\"UUI\":\"" + uui + "\"");
+                string delivered = A.Wait(m, "\"type\":\"OnDelivered\"", "\"ANI\":\"" + Customer + "\"", "\"CalledDeviceId\":\"2001\"", "\"UUI\":\"" + json + "\"");
                 Assert.NotNull(delivered);
+                Assert.Equal(uui, JsonConvert.DeserializeObject<Dictionary<string, object>>(delivered)["UUI"]);
                 Assert.Contains("\"Context\":{", delivered);
                 Assert.Contains("C-1001", delivered);
                 if (!autoAnswer)
@@ -202,7 +219,7 @@ namespace VelreRa.Tests
                     Assert.NotNull(A.Wait(m, "OnGetAgentState", "\"CallState\":\"alerting\"", "\"CanAnswer\":\"True\""));
                     Assert.Contains(Ok("answer"), A.Do("answer"));
                 }
-                string established = A.Wait(m, "\"type\":\"OnEstablished\"", "\"UUI\":\"" + uui + "\"", "\"DisplayInfo\":\"Receptiva " + Customer + "\"");
+                string established = A.Wait(m, "\"type\":\"OnEstablished\"", "\"UUI\":\"" + json + "\"", "\"DisplayInfo\":\"Receptiva " + Customer + "\"");
                 Assert.NotNull(established);
                 Assert.NotNull(A.Wait(m, "OnGetAgentState", "\"talkState\":\"OnCall\"", "\"CallState\":\"connected\"", "\"CanTransfer\":\"True\""));
                 // The established call is saved as its proesa row, the context as JSON text.
@@ -233,8 +250,9 @@ namespace VelreRa.Tests
         [Fact]
         public void A7_HangupClearsTheCall()
         {
-            Connected(A);
-            int m = A.Mark();
+            int m = Connected(A, "");
+            Assert.NotNull(A.Wait(m, "\"type\":\"OnEstablished\"", "\"UUI\":\"\""));
+            m = A.Mark();
             Assert.Contains(Ok("hangup"), A.Do("hangup"));
             Assert.NotNull(A.Wait(m, "\"type\":\"OnConnectionCleared\"", "\"CallIDDrop\""));
             Assert.NotNull(A.Wait(m, "\"type\":\"OnCallClearedEvent\""));

@@ -326,9 +326,8 @@ namespace VelreRa.Avaya
 
         /// <summary>
         /// Builds a flat JSON object of the form {"type":functionname,"key":"value",...} by plain
-        /// string concatenation. Values are inserted without escaping, so a value containing a
-        /// double quote or a backslash produces output that is not valid JSON. Callers must pass
-        /// plain text. A null value is written as an empty string.
+        /// string concatenation. Values are escaped as JSON string text, except a pre-built array
+        /// ("[{...") that callers unquote afterwards. A null value is written as an empty string.
         /// </summary>
         public string Jsonsend(string functionname, NameValueCollection parameters)
         {
@@ -352,7 +351,7 @@ namespace VelreRa.Avaya
 
 
                     }
-                    sreturn += ",\"" + key + "\":\"" + value + "\"";
+                    sreturn += ",\"" + key + "\":\"" + (value != null && value.StartsWith("[{") ? value : System.Web.HttpUtility.JavaScriptStringEncode(value)) + "\"";
 
                 }
                 sreturn += "}";
@@ -390,10 +389,10 @@ namespace VelreRa.Avaya
                 (ServiceProvider_OnStopApplicationSessionResponse);
                 ServiceProvider.GetCallInformationLink.OnGetCallInformationResponse += new global::Avaya.ApplicationEnablement.DMCC.GetCallInformationResponseHandler(ServiceProvider_OnGetCallInformationResponse);
                 ServiceProvider.OnResetApplicationSessionResponse += new global::Avaya.ApplicationEnablement.DMCC.ResetApplicationSessionResponseHandler(ServiceProvider_OnResetApplicationSessionResponse);
-                // OnStartMonitorResponse is subscribed here and again near the end of this method,
-                // so each start-monitor response runs the handler twice.
+                // OnStartMonitorResponse is subscribed here for the common-response overload (the
+                // snapshot step) and again near the end of this method for the monitor id.
                 ServiceProvider.getThirdPartyCallController.OnStartMonitorResponse +=
-                    new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStartMonitorResponseHandler(getThirdPartyCallController_OnStartMonitorResponse);
+                    new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStartMonitorResponseHandler((s, a) => getThirdPartyCallController_OnStartMonitorResponse(s, (global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ThirdPartyCallControlCommonResponseArgs)a));
                 ServiceProvider.getThirdPartyCallController.OnAgentWorkingAfterCallEvent += new global::Avaya.ApplicationEnablement.DMCC.AgentWorkingAfterCallEventHandler(getThirdPartyCallController_OnAgentWorkingAfterCallEvent);
                 ServiceProvider.getThirdPartyCallController.OnStopMonitorResponse +=
                     new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStopMonitorResponseHandler(getThirdPartyCallController_OnStopDeviceResponse);
@@ -1130,14 +1129,12 @@ namespace VelreRa.Avaya
                     }
                     else
                     {
+                        // The working record is reset to a fresh record before it is filled in.
+                        pCallbackHistory = new CallbackHistoryParameters();
                         pCallbackHistory.nat_telephoneorigin = ANICallback;
                         parameters["Callback"] = ANICallback;
                         pCallbackHistory.nat_name = "";
                         pCallbackHistory.nat_timestamp = System.DateTime.Now;
-                        // This replaces the working record with the shared "clear" instance. After
-                        // the first retry both fields point to the same object, so later edits
-                        // change both.
-                        pCallbackHistory = pCallbackHistoryclear;
                     }
 
                     parameters["Tries"] = intTryCallback.ToString();
@@ -1643,8 +1640,7 @@ namespace VelreRa.Avaya
                 if (StrTransfer != Extenstion)
                 {
                     strTransferUUI = e.getUserData.getUserDataAsString.ToString();
-                    // OnEstablished is built only when UUI is present. With empty UUI, strSend
-                    // stays "" and an empty frame is raised.
+                    // OnEstablished carries the decoded UUI when there is one, else an empty UUI.
                     if (strTransferUUI.Length > 0)
                     {
                         string outA = DecodeASCII(strTransferUUI);
@@ -1664,6 +1660,7 @@ namespace VelreRa.Avaya
                     else
                     {
                         parameters["UUI"] = "";
+                        strSend = Jsonsend("OnEstablished", parameters);
                     }
                 }
                 else
@@ -1925,7 +1922,8 @@ namespace VelreRa.Avaya
                     // pause reasons and transfer matrix are sent again at the next login.
                     if (SetUserMode == "DMCCLogout")
                     {
-                        strSend = Jsonsend("OnLogout", parameters);
+                        string strLogout = Jsonsend("OnLogout", parameters);
+                        Task.Factory.StartNew(() => { OnDMCCTextFrame(strLogout); });
                         DMCCGetStateAgent(AgentID, Extenstion);
 
                         isSendMatriz = false;
@@ -2421,7 +2419,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-
+                log("DMCCUnRegisterErr " + Erro.Message, "Error");
             }
         }
 

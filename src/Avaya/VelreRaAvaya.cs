@@ -155,7 +155,7 @@ namespace VelreRa.Avaya
             {
                 log("_OnKeepAliveErr " + ex.Message);
                 isRunning = false;
-                ctilogout("");
+                ctilogout(JsonConvert.DeserializeObject<ExpandoObject>("{\"type\":\"logout\"}", new ExpandoObjectConverter()));
                 objDB.SessionRemove(AgentID, SessionID, CTI);
             }
         }
@@ -702,8 +702,8 @@ namespace VelreRa.Avaya
         {
             try
             {
-                TcpClient client = new TcpClient(server, port);
-
+                using (TcpClient client = new TcpClient(server, port))
+                {
                 // Get a client stream for reading and writing.
                 NetworkStream stream = client.GetStream();
 
@@ -716,6 +716,7 @@ namespace VelreRa.Avaya
                 client.Close();
 
                 return true;
+                }
 
             }
             catch (Exception e)
@@ -885,7 +886,7 @@ namespace VelreRa.Avaya
         /// </summary>
         public String Jsonreturn(String returncode, String description, String functionname)
         {
-            return "{\"type\":\"" + functionname + "\",\"retuncode\":\"" + returncode + "\",\"descricao\":\"" + description + "\"}";
+            return "{\"type\":\"" + functionname + "\",\"retuncode\":\"" + returncode + "\",\"descricao\":\"" + HttpUtility.JavaScriptStringEncode(description) + "\"}";
         }
 
         /// <summary>
