@@ -142,6 +142,7 @@ namespace VelreRa.Tests
                 {
                     bruno.Login("bruno.lima");
                     var first = bruno.Toolbar(t => (string)t["loggedOnState"] == "True", 0);
+                    Assert.Equal(new[] { "Almoco", "Reuniao" }, Names(first["PauseReason"], "reason")); // his team's, not the first agent's
                     Assert.Equal("[{\"destino\":\"1000\",\"id\":\"ATENDIMENTO\"},{\"destino\":\"2000\",\"id\":\"SAC\"},{\"destino\":\"3000\",\"id\":\"COBRANCA\"}]",
                         first["MatrizTransf"].ToString(Newtonsoft.Json.Formatting.None));
                 }
@@ -155,10 +156,11 @@ namespace VelreRa.Tests
             }
         }
 
-        /// <summary>N2: the agent is found by user name and joined; a name nobody has gives -1 and starts nothing.</summary>
+        /// <summary>N2: the agent is found by user name (whole, or its part before "@": bruno.lima is not joao.bruno.lima) and joined; a name
+        /// nobody has gives -1 and starts nothing.</summary>
         [Theory]
         [InlineData("bruno.lima", "0", "login - AgentID:102")]
-        [InlineData("carla.nunes", "-1", "login - AgentID:carla.nunes Erro Logando Agente")]
+        [InlineData("carla \\\"nunes\\\"", "-1", "login - AgentID:carla \"nunes\" Erro Logando Agente")]
         public void LoginFindsTheAgentByUserName(string user, string code, string text)
         {
             using (var agent = new NiceAgent())
@@ -347,12 +349,12 @@ namespace VelreRa.Tests
                 ana.Login("ana.souza");
                 ana.Ready();
                 string c1 = Control("offer", "agentId=101&media=chat&skillId=202&ani=maria@cliente.local&text=Oi%2C%20preciso%20de%20ajuda&history=5001%2C%205002");
-                string c2 = Control("offer", "agentId=101&media=chat&skillId=202&ani=joao@cliente.local&text=Bom%20dia");
+                string c2 = Control("offer", "agentId=101&media=chat&skillId=202&ani=%22Joao%22%20%3Cjoao@cliente.local%3E&text=Bom%20dia");
                 var incoming = ana.Wait("OnIncomingChat", x => (string)x["ContactID"] == c1);
                 Assert.Equal(new[] { "maria@cliente.local", "Chat Atendimento", "90" }, new[] { incoming["FromAddress"], incoming["SkillName"], incoming["TimerTimeout"] }.Select(x => (string)x));
                 var history = ana.Wait("OnHistoricalChatTranscript", x => (string)x["ContactID"] == c1);
                 Assert.Equal(new[] { "Meu pedido 778 nao chegou", "Vou verificar o pedido \"778\"", "Chegou, obrigado" }, Names(history["historicalchattranscript"], "Message"));
-                ana.Wait("OnIncomingChat", x => (string)x["ContactID"] == c2);
+                Assert.Equal("\"Joao\" <joao@cliente.local>", (string)ana.Wait("OnIncomingChat", x => (string)x["ContactID"] == c2)["FromAddress"]);
 
                 int m = ana.Mark;
                 Assert.Equal("0", ana.Code("{\"type\":\"acceptchat\",\"contactid\":\"" + c1 + "\"}"));
@@ -360,12 +362,12 @@ namespace VelreRa.Tests
                 Assert.Equal(new[] { "Oi, preciso de ajuda" }, Names(live["historicalchattranscript"], "Message"));
                 Assert.Equal(new[] { "Resolvido", "Transferido" }, Names(ana.Wait("OnDeliveredChat", null, m)["Dispositions"], "disposition"));
 
-                Assert.Equal("0", ana.Code("{\"type\":\"sendchat\",\"contactid\":\"" + c1 + "\",\"text\":\"Claro; qual o pedido?\"}"));
+                Assert.Equal("0", ana.Code("{\"type\":\"sendchat\",\"contactid\":\"" + c1 + "\",\"text\":\"Claro; pedido #778 + 5% & frete?\"}"));
                 Control("message", "contactId=" + c1 + "&text=Pedido%20778");
                 Assert.Equal("0", ana.Code("{\"type\":\"historicalchat\",\"contactid\":\"" + c1 + "\",\"roomid\":\"r1\"}"));
-                Assert.Equal(new[] { "Oi, preciso de ajuda", "Claro qual o pedido?", "Pedido 778" },
+                Assert.Equal(new[] { "Oi, preciso de ajuda", "Claro pedido #778 + 5% & frete?", "Pedido 778" },
                     Names(ana.Wait("OnHistoricalChatTranscript", x => (string)x["RoomId"] == "r1", m)["historicalchattranscript"], "Message"));
-                Assert.Equal("Agent", (string)ana.Wait("OnMessageChat", x => (string)x["Message"] == "Claro qual o pedido?", m)["PartyType"]);
+                Assert.Equal("Agent", (string)ana.Wait("OnMessageChat", x => (string)x["Message"] == "Claro pedido #778 + 5% & frete?", m)["PartyType"]);
                 Assert.Equal("maria@cliente.local", (string)ana.Wait("OnMessageChat", x => (string)x["Message"] == "Pedido 778", m)["Label"]);
                 Assert.Equal("-1", ana.Code("{\"type\":\"historicalchat\",\"contactid\":\"999999\",\"roomid\":\"r2\"}"));
 
@@ -446,6 +448,7 @@ namespace VelreRa.Tests
         [InlineData("{\"type\":", "OnTextFrame")]
         [InlineData("{\"type\":\"sendchat\",\"contactid\":\"1\"}", "sendchat")]
         [InlineData("{\"type\":\"signal\",\"p1\":\"A\"}", "signal")]
+        [InlineData("{\"type\":\"pause\"}", "pause")]
         [InlineData("{\"type\":\"nosuch\"}", null)]
         [InlineData("{\"type\":\"callbackstart\",\"toaddress\":\"1\"}", null)]
         public void BadInputGivesAnErrorFrameOrNothing(string frame, string reply)

@@ -37,10 +37,8 @@ namespace VelreRa.Nice
                 {
                     if (!String.IsNullOrEmpty(nAgent.userName))
                     {
-                        // This is a substring match and the loop does not stop, so when several
-                        // user names contain UserName, the last matching agent in the list sets
-                        // AgentID and FullName.
-                        if (nAgent.userName.IndexOf(UserName) >= 0)
+                        // The whole user name, or its part before "@", must equal UserName.
+                        if (nAgent.userName == UserName || nAgent.userName.Split('@')[0] == UserName)
                         {
                             AgentID = nAgent.agentId.ToString();
                             FullName = nAgent.firstName + " " + nAgent.lastName;
@@ -53,6 +51,10 @@ namespace VelreRa.Nice
                     json = Jsonreturn("-1", type + " - AgentID:" + UserName + " Erro Logando Agente", type);
                     return json;
                 }
+
+                // The pause reasons sent after login are the agent's team's.
+                var teamPauseReasons = Newtonsoft.Json.Linq.JObject.Parse(getteampausereason(input))["PauseReasons"];
+                if (teamPauseReasons != null) PauseReasons = teamPauseReasons.ToString(Newtonsoft.Json.Formatting.None);
 
                 ActiveSessionId = nice.GetAgentSessionId(token, AgentID);
 
@@ -246,6 +248,7 @@ namespace VelreRa.Nice
             catch (Exception ex)
             {
                 log(type + " Erro: " + ex.Message, "Debug");
+                json = Jsonreturn("-1", type + " Erro: " + ex.Message, type);
             }
 
             return json;

@@ -35,14 +35,13 @@ namespace VelreRa.Nice
                 {
                     strReturn = Jsonreturn("0", type + " ContactID " + strcontactid, type);
                     // The transcript is fetched and pushed in the background, so the caller gets
-                    // this success reply before the transcript reaches the agent. An exception
-                    // inside this task is not caught by the outer catch and produces no error
-                    // reply.
+                    // this success reply before the transcript reaches the agent. A transcript that
+                    // cannot be read is pushed as an empty one.
                     Task.Run((Action)(() =>
                     {
                         string chattranscript = "";
                         HistoricalChatTranscript objHistoricalChatTranscript = objNiceFunctions.GetChatTranscript(strToken, strcontactid);
-                        foreach(Transcript MyTranscript in objHistoricalChatTranscript.transcript.transcript)
+                        foreach(Transcript MyTranscript in objHistoricalChatTranscript.transcript?.transcript ?? new System.Collections.Generic.List<Transcript>())
                         {
                             // Entries with null or empty text are skipped, so they never appear in
                             // the pushed array.
@@ -118,13 +117,13 @@ namespace VelreRa.Nice
                 string strDialedNumber = input.contactid;
                 string message = input.text;
 
-                // Line breaks become spaces. Semicolons and double quotes are removed, and # and &
-                // are percent-encoded, before the text is passed on. Any change here alters
+                // Line breaks become spaces. Semicolons and double quotes are removed, and %, +, #
+                // and & are percent-encoded, before the text is passed on. Any change here alters
                 // exactly what the customer sees.
                 message = message.Replace("\n", " ");
                 message = message.Replace("\r", " ");
                 message = message.Replace(";", "");
-                message = message.Replace("#", "%23");
+                message = message.Replace("%", "%25").Replace("+", "%2B").Replace("#", "%23");
                 message = message.Replace("&", "%26");
                 message = message.Replace("\"", "");
 

@@ -51,6 +51,7 @@ namespace VelreRa.Nice
         private string strStatusOnGetAgentState { get; set; } = "";
         private string strStatusOnGetAgentStateAfter { get; set; } = "";
         public bool isDelivery { get; set; } = false;
+        public bool isDeliveryChat { get; set; } = false;
         public bool isClearCall { get; set; } = false;
         private bool CanLogin { get; set; }
         private bool CanLogout { get; set; }
@@ -101,11 +102,9 @@ namespace VelreRa.Nice
                     api_endpoint = objCXOneConfig.api_endpoint + VelreRa.Properties.Settings.Default.URLNiceAPI;
                     BeldevelCTIServiceLog.LogWS.LogMessageToFile("TenantId [" + tenantId + "] Cluster [" + objCXOneConfig.cluster + "] token_endpoint [" + token_endpoint + "] api_endpoint [" + api_endpoint + "]", "Debug");
                     objNiceFunctions.api_endpoint = api_endpoint;
-                    // AgentID is read here inside the constructor, and its setter is private, so
-                    // at this point it holds whatever the class assigns before construction ends;
-                    // if it is still null the agent lookup is made with a null id.
-                    Agent objAgent = objNiceFunctions.GetAgent(strToken, AgentID);
-                    string teamId = objAgent.teamId.ToString();
+                    // AgentID is only set at login, so here it is null and the tenant's codes are
+                    // loaded; ctilogin replaces them with the agent's team's.
+                    string teamId = string.IsNullOrEmpty(AgentID) ? "" : objNiceFunctions.GetAgent(strToken, AgentID).teamId.ToString();
                     lstunavailableCodes objUnavailableCodes = objNiceFunctions.GetUnavailableCodes(strToken, teamId);
                     strExc = strExc + "unavailableCodes:" + objUnavailableCodes.unavailableCodes.Count().ToString();
                     foreach(UnavailableCode objUnavailableCode in objUnavailableCodes.unavailableCodes)
@@ -478,10 +477,7 @@ namespace VelreRa.Nice
                                         string SkillName = "";
                                         foreach (var skill in lstSkills.skills)
                                         {
-                                            // This is a substring match, so skill id 12 also
-                                            // matches a SkillId containing 123. When several
-                                            // skills match, the last one in the list wins.
-                                            if (SkillId.IndexOf(skill.skillId.ToString()) >= 0)
+                                            if (SkillId == skill.skillId.ToString())
                                             {
                                                 SkillName = skill.skillName;
                                             }
@@ -512,9 +508,8 @@ namespace VelreRa.Nice
                                             // "key:value" pairs. U_CONTACTHISTORY holds
                                             // comma-separated contact ids, for example
                                             // "U_CONTACTHISTORY:111, 222" gives ids 111 and 222
-                                            // after spaces are removed. A null ScreenPopUrl throws
-                                            // here inside the task.
-                                            if (objEvent.ScreenPopUrl.IndexOf("U_CONTACTHISTORY") >= 0)
+                                            // after spaces are removed.
+                                            if ((objEvent.ScreenPopUrl ?? "").IndexOf("U_CONTACTHISTORY") >= 0)
                                             {
                                                 string U_CONTACTHISTORY = objEvent.ScreenPopUrl;
                                                 string[] opU_CONTACTHISTORY = U_CONTACTHISTORY.Split('|');
@@ -529,16 +524,17 @@ namespace VelreRa.Nice
                                                             var valuehistorynew = valuehistory.Replace(" ", "");
                                                             HistoricalChatTranscript aHistoricalChatTranscript = objNiceFunctions.GetHistoricalChatTranscript(strToken, valuehistorynew);
                                                             Boolean isTrancript = false;
-                                                            foreach (var transcript in aHistoricalChatTranscript.transcript.transcript)
+                                                            foreach (var transcript in aHistoricalChatTranscript.transcript?.transcript ?? new System.Collections.Generic.List<Transcript>())
                                                             {
                                                                 if (!string.IsNullOrEmpty(transcript.text))
                                                                 {
                                                                     // The message text is escaped with HTML escaping so
-                                                                    // quotes and markup cannot break the JSON.
+                                                                    // quotes and markup cannot break the JSON, and its
+                                                                    // brackets so the unquoting below leaves them alone.
                                                                     // Timestamps are shifted back by TimeZoneAjust
                                                                     // hours, for example 15:00 with an adjust of 3
                                                                     // becomes 12:00.
-                                                                    transcripts = transcripts + "{\"Message\":" + JsonConvert.ToString(transcript.text, '"', StringEscapeHandling.EscapeHtml) + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
+                                                                    transcripts = transcripts + "{\"Message\":" + JsonConvert.ToString(transcript.text, '"', StringEscapeHandling.EscapeHtml).Replace("[", "\\u005b").Replace("]", "\\u005d") + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
                                                                     isTrancript = true;
                                                                 }
                                                             }
@@ -548,11 +544,11 @@ namespace VelreRa.Nice
                                                             if (!isTrancript)
                                                             {
                                                                 HistoricalChatTranscript aChatTranscript = objNiceFunctions.GetChatTranscript(strToken, valuehistorynew);
-                                                                foreach (var transcript in aChatTranscript.transcript.transcript)
+                                                                foreach (var transcript in aChatTranscript.transcript?.transcript ?? new System.Collections.Generic.List<Transcript>())
                                                                 {
                                                                 if (!string.IsNullOrEmpty(transcript.text))
                                                                     {
-                                                                        transcripts = transcripts + "{\"Message\":" + JsonConvert.ToString(transcript.text, '"', StringEscapeHandling.EscapeHtml) + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
+                                                                        transcripts = transcripts + "{\"Message\":" + JsonConvert.ToString(transcript.text, '"', StringEscapeHandling.EscapeHtml).Replace("[", "\\u005b").Replace("]", "\\u005d") + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
                                                                         isTrancript = true;
                                                                     }
                                                                 }
@@ -579,9 +575,8 @@ namespace VelreRa.Nice
                                             chatStateLocal = "Message";
                                             string strSendTranscript = Jsonsend("OnHistoricalChatTranscript", dataHTranscript);
                                             // This unquotes the transcript array that Jsonsend
-                                            // serialised as a string. Unlike the dispositions fix,
-                                            // it matches any "[" and "]" preceded or followed by a
-                                            // quote, including ones inside the messages.
+                                            // serialised as a string; brackets inside the messages
+                                            // are escaped, so only the array's own match.
                                             strSendTranscript = strSendTranscript.Replace("\"[", "[");
                                             strSendTranscript = strSendTranscript.Replace("]\"",  "]");
                                             log(strSendTranscript, "Debug");
@@ -600,16 +595,15 @@ namespace VelreRa.Nice
                                         data["FromAddress"] = objEvent.FromAddress;
                                         data["PointOfContactAddress"] = objEvent.PointOfContactAddress;
                                         data["CustomData"] = objEvent.CustomData;                                        
-                                        // This uses the same isDelivery flag as calls, so a chat
-                                        // delivered while a call is marked delivered sends no
-                                        // OnDeliveredChat.
-                                        if (!isDelivery)
+                                        // isDeliveryChat makes OnDeliveredChat go out once per
+                                        // chat; it is cleared when the chat disconnects.
+                                        if (!isDeliveryChat)
                                         {                                            
                                             SkillId = objEvent.Skill;
                                             string SkillName = "";
                                             foreach (var skill in lstSkills.skills)
                                             {
-                                                if (SkillId.IndexOf(skill.skillId.ToString()) >= 0)
+                                                if (SkillId == skill.skillId.ToString())
                                                 {
                                                     SkillName = skill.skillName;
                                                 }
@@ -649,7 +643,7 @@ namespace VelreRa.Nice
                                                 log(strSend, "Debug");
                                                 callback.Send(CreateMessage(strSend));
                                             });                                            
-                                            isDelivery = true;
+                                            isDeliveryChat = true;
                                             isClearCall = false;
                                         }
                                         workMode = "AutoIn";
@@ -658,11 +652,9 @@ namespace VelreRa.Nice
                                     {
                                         chatState = "OnChat";
                                         chatStateLocal = "disconnected";
+                                        isDeliveryChat = false;
                                         NameValueCollection data = new NameValueCollection();
-                                        // The drop id is the stored ContactId, not the event's.
-                                        // The call Disconnected path sets ContactId to "", so the
-                                        // value sent here can be empty.
-                                        data["ContactIdDrop"] = ContactId;
+                                        data["ContactIdDrop"] = objEvent.ContactID;
                                         data["MasterID"] = objEvent.MasterID;
                                         data["RoomId"] = objEvent.RoomId;
                                         string strSend = Jsonsend("OnDisconnectedChat", data);

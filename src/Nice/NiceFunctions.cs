@@ -113,9 +113,10 @@ namespace VelreRa.Nice
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string strContent = "";
             HttpResponseMessage response = new HttpResponseMessage();
+            System.Net.Http.HttpClient client = null;
             try
             {
-                var client = new System.Net.Http.HttpClient();
+                client = new System.Net.Http.HttpClient();
 
                 var handler = new HttpClientHandler();
                 // An infinite timeout means a call that never completes blocks the calling thread
@@ -189,6 +190,11 @@ namespace VelreRa.Nice
                     "] StatusCode [" + response.StatusCode.ToString() + "] ReasonPhrase [" + response.ReasonPhrase + "] Headers [" + response.Headers?.ToString() + "] Content [" + response.Content?.ToString() +"]", "Error");
 
             }
+            finally
+            {
+                response.Dispose();
+                client?.Dispose();
+            }
             return strContent;
         }
         /// <summary>
@@ -201,9 +207,10 @@ namespace VelreRa.Nice
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string strContent = "";
             HttpResponseMessage response = new HttpResponseMessage();
+            System.Net.Http.HttpClient client = null;
             try
             {
-                var client = new System.Net.Http.HttpClient();
+                client = new System.Net.Http.HttpClient();
 
                 var handler = new HttpClientHandler();
                 client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
@@ -262,6 +269,11 @@ namespace VelreRa.Nice
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("MakeRequestToken route [" + route + "] Message [" + ex.Message + "] InnerException [" + ex.InnerException?.Message + "] InnerException [" + ex.InnerException?.InnerException?.Message +
                     "] StatusCode [" + response.StatusCode.ToString() + "] ReasonPhrase [" + response.ReasonPhrase + "] Headers [" + response.Headers?.ToString() + "] Content [" + response.Content?.ToString() + "]", "Error");
 
+            }
+            finally
+            {
+                response.Dispose();
+                client?.Dispose();
             }
             return strContent;
         }
@@ -607,7 +619,7 @@ namespace VelreRa.Nice
             bool strResult = false;
             try
             {
-                string strURLSignal = "interactions/" + ContactId + "/signal?p1=" + strp1 + "&p2=" + strp2+ "&p3=" + strp3 + "&p4=" + strp4 + "&p5=" + strp5 + "&p6=" + strp6 + "&p7=" + strp7 + "&p8=" + strp8 + "&p9=" + strp9;
+                string strURLSignal = "interactions/" + ContactId + "/signal?p1=" + WebUtility.UrlEncode(strp1) + "&p2=" + WebUtility.UrlEncode(strp2) + "&p3=" + WebUtility.UrlEncode(strp3) + "&p4=" + WebUtility.UrlEncode(strp4) + "&p5=" + WebUtility.UrlEncode(strp5) + "&p6=" + WebUtility.UrlEncode(strp6) + "&p7=" + WebUtility.UrlEncode(strp7) + "&p8=" + WebUtility.UrlEncode(strp8) + "&p9=" + WebUtility.UrlEncode(strp9);
 
                 var strURLResult = MakeRequest(api_endpoint, "POST", strURLSignal, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
