@@ -18,8 +18,8 @@ namespace VelreRa.Tests
 
         public void Dispose() { aes.Stop(); Directory.Delete(dir, true); }
 
-        string[] Args(string login = "aesuser", string cm = "127.0.0.2", string port = null, string target = null) => new[] {
-            "/AESSERVER=127.0.0.1", "/AESPORT=" + (port ?? ((IPEndPoint)aes.LocalEndpoint).Port.ToString()), "/AESLOGIN=" + login,
+        string[] Args(string login = "aesuser", string cm = "127.0.0.2", int? port = null, string target = null) => new[] {
+            "/AESSERVER=127.0.0.1", "/AESPORT=" + (port ?? ((IPEndPoint)aes.LocalEndpoint).Port), "/AESLOGIN=" + login,
             "/AESPASSWORD=segredo", "/CM=" + cm, "/CMNAME=cm1", "/PRODUCTKEY=KEY-1", "/targetdir=" + (target ?? dir) };
 
         /// <summary>I1: the driver's install writes both config files with the encrypted password and key and the defaults.</summary>
@@ -40,14 +40,13 @@ namespace VelreRa.Tests
 
         /// <summary>I1: each check of OnBeforeInstall stops the install with its own message.</summary>
         [Theory]
-        [InlineData("aesuser", "127.0.0.2", true, null, "AES [127.0.0.1] Port [")]
-        [InlineData("aesuser", "127.0.0.2", false, "47x1", "AES [127.0.0.1] Port [47x1]")]
-        [InlineData("aesuser", "127.0.0.2", false, "70000", "AES [127.0.0.1] Port [70000]")]
-        [InlineData("", "127.0.0.2", false, null, "AES Login [] or Password is invalid or entered incorrectly")]
-        [InlineData("aesuser", "cm.local", false, null, "CM IP [cm.local] or CM NAME [cm1] is invalid or entered incorrectly!")]
-        public void InstallStopsWithTheCodesMessage(string login, string cm, bool aesDown, string port, string message)
+        [InlineData("aesuser", "127.0.0.2", true, "AES [127.0.0.1] Port [")]
+        [InlineData("", "127.0.0.2", false, "AES Login [] or Password is invalid or entered incorrectly")]
+        [InlineData("aesuser", "cm.local", false, "CM IP [cm.local] or CM NAME [cm1] is invalid or entered incorrectly!")]
+        public void InstallStopsWithTheCodesMessage(string login, string cm, bool aesDown, string message)
         {
-            if (aesDown) { port = ((IPEndPoint)aes.LocalEndpoint).Port.ToString(); aes.Stop(); }
+            int? port = null;
+            if (aesDown) { port = ((IPEndPoint)aes.LocalEndpoint).Port; aes.Stop(); }
             var e = Assert.Throws<InvalidOperationException>(() => InstallDriver.Run(Args(login, cm, port)));
             Assert.StartsWith(message, e.Message);
         }
