@@ -351,7 +351,7 @@ namespace VelreRa.Avaya
 
 
                     }
-                    sreturn += ",\"" + key + "\":\"" + (value != null && value.StartsWith("[{") ? value : System.Web.HttpUtility.JavaScriptStringEncode(value)) + "\"";
+                    sreturn += ",\"" + key + "\":" + (value != null && value.StartsWith("[{") ? "\"" + value + "\"" : JsonConvert.ToString(value ?? ""));
 
                 }
                 sreturn += "}";

@@ -886,7 +886,7 @@ namespace VelreRa.Avaya
         /// </summary>
         public String Jsonreturn(String returncode, String description, String functionname)
         {
-            return "{\"type\":\"" + functionname + "\",\"retuncode\":\"" + returncode + "\",\"descricao\":\"" + HttpUtility.JavaScriptStringEncode(description) + "\"}";
+            return "{\"type\":\"" + functionname + "\",\"retuncode\":\"" + returncode + "\",\"descricao\":" + JsonConvert.ToString(description ?? "") + "}";
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace VelreRa.Nice
 
         public string Jsonreturn(string returncode, string description, string functionname)
         {
-            var salida = "{\"type\":\"" + functionname + "\"" + ",\"retuncode\":\"" + returncode + "\"" + ",\"descricao\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(description) + "\"}";
+            var salida = "{\"type\":\"" + functionname + "\"" + ",\"retuncode\":\"" + returncode + "\"" + ",\"descricao\":" + JsonConvert.ToString(description ?? "") + "}";
             return salida;
         }
 
@@ -149,7 +149,7 @@ namespace VelreRa.Nice
                     valor = parameters[key];
                     if (key == "message") { valor = valor.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?><ErrorCode xmlns=\"http://www.ecma-international.org/standards/ecma-323/csta/ed3\">",""); valor= valor.Replace("</ErrorCode>", ""); }
                     // A pre-built array ("[{...") goes in as it is; callers unquote it afterwards.
-                    salida += ",\"" + key + "\":\"" + (valor != null && valor.StartsWith("[{") ? valor : System.Web.HttpUtility.JavaScriptStringEncode(valor)) + "\"";
+                    salida += ",\"" + key + "\":" + (valor != null && valor.StartsWith("[{") ? "\"" + valor + "\"" : JsonConvert.ToString(valor ?? ""));
                 }
                 salida += "}";
                 return salida;
