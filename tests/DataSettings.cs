@@ -17,10 +17,13 @@ namespace VelreRa.Tests
         /// Mono's settings provider reads "entry assembly + .config", and xunit's AppDomain has no
         /// entry assembly, so Settings would keep its defaults: point the provider at the test dll's
         /// .config (src/Web.config) before any test runs, so Settings (and its Reload) read it.
+        /// log4net is configured from it here too: once System.Web is touched, Mono no longer finds
+        /// that section for the service's own Configure() calls, which then keep this one.
         /// </summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Load()
         {
+            log4net.Config.XmlConfigurator.Configure(new System.IO.FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
             var settings = (ApplicationSettingsBase)typeof(DB.BeldevelDB).Assembly.GetType("VelreRa.Properties.Settings").GetProperty("Default").GetValue(null);
             object impl = settings.Providers.Cast<SettingsProvider>().First();
             impl = impl.GetType().GetField("impl", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(impl);

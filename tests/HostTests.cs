@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace VelreRa.Tests
@@ -45,13 +46,21 @@ namespace VelreRa.Tests
             {
                 listener.Stop();
             }
-            using (var file = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                file.Seek(start, SeekOrigin.Begin);
-                string written = new StreamReader(file).ReadToEnd();
-                Assert.Contains("Invalid Product Key (local)", written);
-                Assert.Equal(2, Regex.Matches(written, @"\[(\S+)\] Channel_Closed").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().Count());
-            }
+            // The host logs Channel_Closed on its own thread once the connection has ended: read until both are there.
+            string written = "";
+            for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end && Closed(written) < 2; Thread.Sleep(100))
+                using (var file = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    file.Seek(start, SeekOrigin.Begin);
+                    written = new StreamReader(file).ReadToEnd();
+                }
+            Assert.Contains("Invalid Product Key (local)", written);
+            Assert.Equal(2, Closed(written));
+        }
+
+        static int Closed(string written)
+        {
+            return Regex.Matches(written, @"\[(\S+)\] Channel_Closed").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().Count();
         }
 
         static TcpClient Open(int port, string path, out string handshake)
