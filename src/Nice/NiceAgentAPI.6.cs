@@ -101,9 +101,9 @@ namespace VelreRa.Nice
             return strReturn;
         }
 
-        private static string TranscriptJsonString(string value)
+        private static string TranscriptJsonString(string value, StringEscapeHandling escapeHandling = StringEscapeHandling.Default)
         {
-            return JsonConvert.ToString(value ?? "").Replace("[", "\\u005b").Replace("]", "\\u005d");
+            return JsonConvert.ToString(value ?? "", '"', escapeHandling).Replace("[", "\\u005b").Replace("]", "\\u005d");
         }
 
         public string SendChat(dynamic input)

@@ -102,10 +102,9 @@ namespace VelreRa.Nice
                     api_endpoint = objCXOneConfig.api_endpoint + VelreRa.Properties.Settings.Default.URLNiceAPI;
                     BeldevelCTIServiceLog.LogWS.LogMessageToFile("TenantId [" + tenantId + "] Cluster [" + objCXOneConfig.cluster + "] token_endpoint [" + token_endpoint + "] api_endpoint [" + api_endpoint + "]", "Debug");
                     objNiceFunctions.api_endpoint = api_endpoint;
-                    // AgentID is only set at login, so here it is null and the tenant's codes are
-                    // loaded; ctilogin replaces them with the agent's team's.
-                    string teamId = string.IsNullOrEmpty(AgentID) ? "" : objNiceFunctions.GetAgent(strToken, AgentID).teamId.ToString();
-                    lstunavailableCodes objUnavailableCodes = objNiceFunctions.GetUnavailableCodes(strToken, teamId);
+                    // AgentID is only set at login, so the tenant's codes are loaded here; ctilogin
+                    // replaces them with the agent's team's.
+                    lstunavailableCodes objUnavailableCodes = objNiceFunctions.GetUnavailableCodes(strToken);
                     strExc = strExc + "unavailableCodes:" + objUnavailableCodes.unavailableCodes.Count().ToString();
                     foreach(UnavailableCode objUnavailableCode in objUnavailableCodes.unavailableCodes)
                     {
@@ -534,7 +533,7 @@ namespace VelreRa.Nice
                                                                     // Timestamps are shifted back by TimeZoneAjust
                                                                     // hours, for example 15:00 with an adjust of 3
                                                                     // becomes 12:00.
-                                                                    transcripts = transcripts + "{\"Message\":" + JsonConvert.ToString(transcript.text, '"', StringEscapeHandling.EscapeHtml).Replace("[", "\\u005b").Replace("]", "\\u005d") + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
+                                                                    transcripts = transcripts + "{\"Message\":" + TranscriptJsonString(transcript.text, StringEscapeHandling.EscapeHtml) + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
                                                                     isTrancript = true;
                                                                 }
                                                             }
@@ -548,7 +547,7 @@ namespace VelreRa.Nice
                                                                 {
                                                                 if (!string.IsNullOrEmpty(transcript.text))
                                                                     {
-                                                                        transcripts = transcripts + "{\"Message\":" + JsonConvert.ToString(transcript.text, '"', StringEscapeHandling.EscapeHtml).Replace("[", "\\u005b").Replace("]", "\\u005d") + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
+                                                                        transcripts = transcripts + "{\"Message\":" + TranscriptJsonString(transcript.text, StringEscapeHandling.EscapeHtml) + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
                                                                         isTrancript = true;
                                                                     }
                                                                 }
