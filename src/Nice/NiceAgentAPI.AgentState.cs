@@ -46,7 +46,7 @@ namespace VelreRa.Nice
                     }
                 }
 
-                if (String.IsNullOrEmpty((AgentID)))
+                if (String.IsNullOrEmpty(AgentID))
                 {
                     json = Jsonreturn("-1", type + " - AgentID:" + UserName + " Erro Logando Agente", type);
                     return json;
@@ -125,8 +125,6 @@ namespace VelreRa.Nice
                 type = input.type;
 
                 log(type + ">> AgentID [" + AgentID + "] SessionId [" + ActiveSessionId + "]", "Debug");
-
-                var json = "";
 
                 loggedOnState = "false";
                 agentState = "Undefined";

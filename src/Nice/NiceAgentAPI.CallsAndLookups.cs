@@ -16,28 +16,26 @@ namespace VelreRa.Nice
         public string ctianswer( dynamic input)
         {
             string type = "";
-            string response2no = "";
+            string response = "";
 
             try
             {
                 type = input.type;
 
-                NiceFunctions AgentFunct = new NiceFunctions(api_endpoint);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
                 // A new token is requested on every call. No token is cached between requests.
-                string token_nice = AgentFunct.GetToken(token_endpoint);
-                // ancwer
-                bool s = AgentFunct.Answer(token_nice, ActiveSessionId, ContactId);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
                 // Only a true result from Answer gives status "0". A false result gives "-1" with
                 // the same type, so the desktop can match the reply to the request either way.
-                if (s == true)
+                if (objNiceFunctions.Answer(token_nice, ActiveSessionId, ContactId))
                 {
-                    response2no = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
+                    response = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
                 else
                 {
-                    response2no = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
+                    response = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
                 }
-                return response2no;
+                return response;
             }
             catch (Exception Exc)
             {
@@ -53,7 +51,7 @@ namespace VelreRa.Nice
         {
             string type = "";
             string destination = "";
-            string response2no;
+            string response;
             try
             {
                 string UUI = "";
@@ -63,22 +61,22 @@ namespace VelreRa.Nice
                 foreach (KeyValuePair<string, object> entry in input)
                 {
                     // get the current entry value as a string
-                    string entryAsDynamic = entry.Value as string;
+                    string entryValue = entry.Value as string;
                     // printing the key of the entry
-                    log(type + ">> key [" + entry.Key + "] value [" + entryAsDynamic + "] ", "Debug");
+                    log(type + ">> key [" + entry.Key + "] value [" + entryValue + "] ", "Debug");
                     // Keys are matched exactly, so "Type" or "ToAddress" would not be picked up.
                     if (entry.Key == "type")
-                        type = entryAsDynamic;
+                        type = entryValue;
                     if (entry.Key == "toaddress")
-                        destination = entryAsDynamic;
+                        destination = entryValue;
                     if (entry.Key == "UUI")
-                        UUI = entryAsDynamic;
+                        UUI = entryValue;
                 }
                 // The platform is never called on this path. Every request, whatever its
                 // destination, is answered with "-1" and the destination echoed back.
                 log("Error " + type + " - Destination " + destination, "Debug");
-                response2no = Jsonreturn("-1", type + " - Destination " + destination, type);
-                return response2no;
+                response = Jsonreturn("-1", type + " - Destination " + destination, type);
+                return response;
             }
             catch (Exception Exc)
             {
@@ -91,7 +89,7 @@ namespace VelreRa.Nice
         public string ctitransfercall(dynamic input)
         {
             string type = "";
-            string response2no = "";
+            string response = "";
 
             try
             {
@@ -100,25 +98,24 @@ namespace VelreRa.Nice
                 type = input.type;
                 string toaddress = input.toaddress;
 
-                NiceFunctions ShortCode = new NiceFunctions(api_endpoint);
-                string token_nice = ShortCode.GetToken(token_endpoint);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
                 // The order matters. The current contact is put on hold first, then a call is
                 // placed to the target, and only then is the transfer joined. The results of Hold
                 // and MakecallSkill are not checked, so only the TransferCall result decides the
                 // reply.
-                ShortCode.Hold(token_nice, ActiveSessionId, ContactId);
-                ShortCode.MakecallSkill(token_nice, ActiveSessionId, toaddress);
-                bool s = ShortCode.TransferCall(token_nice, ActiveSessionId);
-                if (s == true)
+                objNiceFunctions.Hold(token_nice, ActiveSessionId, ContactId);
+                objNiceFunctions.MakecallSkill(token_nice, ActiveSessionId, toaddress);
+                if (objNiceFunctions.TransferCall(token_nice, ActiveSessionId))
                 {
-                    response2no = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
+                    response = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
                 else
                 {
-                    response2no = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
+                    response = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
                 }
 
-                return response2no;
+                return response;
             }
             catch (Exception Exc)
             {
@@ -131,7 +128,7 @@ namespace VelreRa.Nice
         {
             string type = "";
             string contactid = "";
-            string response2no = "";
+            string response = "";
             try
             {
                 // The loop logs every key with the type read so far. For entries before "type"
@@ -139,13 +136,13 @@ namespace VelreRa.Nice
                 foreach (KeyValuePair<string, object> entry in input)
                 {
                     // get the current entry value as a string
-                    string entryAsDynamic = entry.Value as string;
+                    string entryValue = entry.Value as string;
                     // printing the key of the entry
-                    log(type + ">> key [" + entry.Key + "] value [" + entryAsDynamic + "] ", "Debug");
+                    log(type + ">> key [" + entry.Key + "] value [" + entryValue + "] ", "Debug");
                     if (entry.Key == "type")
-                        type = entryAsDynamic;
+                        type = entryValue;
                     if (entry.Key == "contactid")
-                        contactid = entryAsDynamic;
+                        contactid = entryValue;
                 }
 
                 // Reading input.type again overwrites the value taken in the loop. The loop is
@@ -154,20 +151,19 @@ namespace VelreRa.Nice
 
                 log(type + ">> SessionId [" + ActiveSessionId + "]", "Debug");
 
-                NiceFunctions ShortCode = new NiceFunctions(api_endpoint);
-                string token_nice = ShortCode.GetToken(token_endpoint);
-                response2no = "";
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
                 // If "contactid" was absent, AcceptConsult receives an empty string.
-                if (ShortCode.AcceptConsult(token_nice, ActiveSessionId, contactid))
+                if (objNiceFunctions.AcceptConsult(token_nice, ActiveSessionId, contactid))
                 {
-                    response2no = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
+                    response = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
                 else
                 {
-                    response2no = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
+                    response = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
                 }
 
-                return response2no;
+                return response;
             }
             catch (Exception Exc)
             {
@@ -179,40 +175,36 @@ namespace VelreRa.Nice
         public string ctisenddtmf(dynamic input)
         {
             string type = "";
-            string response2no = "";
+            string response = "";
             try
             {
-                string contactid = "";
+                string dtmfSequence = "";
                 foreach (KeyValuePair<string, object> entry in input)
                 {
                     // get the current entry value as a string
-                    string entryAsDynamic = entry.Value as string;
+                    string entryValue = entry.Value as string;
                     // printing the key of the entry
-                    log(type + ">> key [" + entry.Key + "] value [" + entryAsDynamic + "] ", "Debug");
+                    log(type + ">> key [" + entry.Key + "] value [" + entryValue + "] ", "Debug");
                     if (entry.Key == "type")
-                        type = entryAsDynamic;
-                    // The "dtmfsequence" value is stored in contactid, and that variable is what
-                    // is sent as the tone sequence below.
+                        type = entryValue;
                     if (entry.Key == "dtmfsequence")
-                        contactid = entryAsDynamic;
+                        dtmfSequence = entryValue;
                 }
                 type = input.type;
 
                 log(type + ">> SessionId [" + ActiveSessionId + "]", "Debug");
-                response2no = "";
-                NiceFunctions ShortCode = new NiceFunctions(api_endpoint);
-                string token_nice = ShortCode.GetToken(token_endpoint);
-                bool s = ShortCode.SendDtmf(token_nice, ActiveSessionId, contactid);
-                if (s == true)
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
+                if (objNiceFunctions.SendDtmf(token_nice, ActiveSessionId, dtmfSequence))
                 {
-                    response2no = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
+                    response = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
                 else
                 {
-                    response2no = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
+                    response = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
                 }
 
-                return response2no;
+                return response;
             }
             catch (Exception Exc)
             {
@@ -229,20 +221,20 @@ namespace VelreRa.Nice
                 type = input.type;
 
                 log(type + ">> SessionId [" + ActiveSessionId + "]", "Debug");
-                NiceFunctions ShortCode = new NiceFunctions(api_endpoint);
-                string token_nice = ShortCode.GetToken(token_endpoint);
-                string response2no = "";
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
+                string response = "";
                 // The conference joins the calls on ActiveSessionId. No contact id is passed.
-                if (ShortCode.Conferencecall(token_nice, ActiveSessionId))
+                if (objNiceFunctions.Conferencecall(token_nice, ActiveSessionId))
                 {
-                    response2no = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
+                    response = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
                 else
                 {
-                    response2no = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
+                    response = Jsonreturn("-1", type + " - AgentID:" + AgentID + "Error ", type);
                 }
 
-                return response2no;
+                return response;
             }
             catch (Exception Exc)
             {
@@ -262,19 +254,19 @@ namespace VelreRa.Nice
                 foreach (KeyValuePair<string, object> entry in input)
                 {
                     // get the current entry value as a string
-                    string entryAsDynamic = entry.Value as string;
+                    string entryValue = entry.Value as string;
                     // printing the key of the entry
-                    LogMessageToFile(type + ">> key [" + entry.Key + "] value [" + entryAsDynamic + "] ", "Debug");
+                    LogMessageToFile(type + ">> key [" + entry.Key + "] value [" + entryValue + "] ", "Debug");
                     if (entry.Key == "type")
-                        type = entryAsDynamic;
+                        type = entryValue;
                     // Any non-empty "byagent" value, "false" included, selects the per-agent
                     // listing.
                     if (entry.Key == "byagent")
-                        byagent = entryAsDynamic;
+                        byagent = entryValue;
                 }
 
-                NiceFunctions ShortCode = new NiceFunctions(api_endpoint);
-                string token_nice = ShortCode.GetToken(token_endpoint);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
 
 
                 string campaignSkillList = "";
@@ -285,7 +277,7 @@ namespace VelreRa.Nice
                 {
                     // This lists only the skills assigned to the agent. The "4" is passed through
                     // unchanged to GetSkills.
-                    var agentSkillAssignments = ShortCode.GetSkills(token_nice, AgentID,"4");
+                    var agentSkillAssignments = objNiceFunctions.GetSkills(token_nice, AgentID,"4");
                     foreach (Skill skill in agentSkillAssignments.agentSkillAssignments)
                     {
                         // totalRecords is incremented alongside each Add, so it always equals the
@@ -295,14 +287,12 @@ namespace VelreRa.Nice
                     }
                 }
                 else { 
-                   Agent agent = ShortCode.GetAgent(token_nice, AgentID);
-                   int profileId = agent.profileId;
-                   string profileid = profileId.ToString();
-                   securityProfile SecurityProfile = ShortCode.GetSecurityProfile(token_nice, profileid);
+                   Agent agent = objNiceFunctions.GetAgent(token_nice, AgentID);
+                   securityProfile profile = objNiceFunctions.GetSecurityProfile(token_nice, agent.profileId.ToString());
                    // When byagent is empty, the skills are taken from the Campaigns data
                    // restrictions of the agent's security profile. A profile with no such
                    // restriction yields an empty list.
-                   foreach (DataRestriction dataRestriction in SecurityProfile.dataRestrictions)
+                   foreach (DataRestriction dataRestriction in profile.dataRestrictions)
                    {
                         if (dataRestriction.dataRoleEntityTypeName.IndexOf("Campaigns") >= 0)
                         {
@@ -311,7 +301,7 @@ namespace VelreRa.Nice
                             // since nothing removes duplicates.
                             if (dataRestriction.accessibilityType.IndexOf("all") >= 0)
                             {
-                                Skills AllSkills = ShortCode.GetSkills(token_nice, "");
+                                Skills AllSkills = objNiceFunctions.GetSkills(token_nice, "");
                                 foreach (Skill skill in AllSkills.skills)
                                 {
                                     result.totalRecords++;
@@ -325,12 +315,12 @@ namespace VelreRa.Nice
                                 // N skills across the campaigns cost N extra calls.
                                 foreach (int entityid in dataRestriction.entityIds)
                                 {
-                                    campaignSkills skills = ShortCode.GetCampaignSkills(token_nice, entityid.ToString());
+                                    campaignSkills skills = objNiceFunctions.GetCampaignSkills(token_nice, entityid.ToString());
                                     foreach (Skill skill in skills.skills)
                                     {
-                                        Skill skill2 = ShortCode.GetSkill(token_nice, skill.skillId.ToString());
+                                        Skill skillDetail = objNiceFunctions.GetSkill(token_nice, skill.skillId.ToString());
                                         result.totalRecords++;
-                                        result.skills.Add(skill2);
+                                        result.skills.Add(skillDetail);
                                     }
                                 }
                             }
@@ -362,32 +352,32 @@ namespace VelreRa.Nice
 
                 log(type + ">> SessionId [" + ActiveSessionId + "]", "Debug");
 
-                NiceFunctions ShortCode = new NiceFunctions(api_endpoint);
-                string token_nice = ShortCode.GetToken(token_endpoint);
-                Agent agent = ShortCode.GetAgent(token_nice, AgentID);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
+                Agent agent = objNiceFunctions.GetAgent(token_nice, AgentID);
                 string teamid = agent.teamId.ToString();
-                lstunavailableCodes Codes = ShortCode.GetUnavailableCodes(token_nice, teamid);
-                string pausereasonsshort = "";
-                foreach (UnavailableCode UnavailableCodes in Codes.unavailableCodes)
+                lstunavailableCodes codes = objNiceFunctions.GetUnavailableCodes(token_nice, teamid);
+                string pauseReasons = "";
+                foreach (UnavailableCode code in codes.unavailableCodes)
                 {
                     // "DISPONIVEL" is compared in upper case, so it is dropped whatever its
                     // casing. Every other code is listed.
-                    if (UnavailableCodes.outStateName.ToUpper() != "DISPONIVEL")
+                    if (code.outStateName.ToUpper() != "DISPONIVEL")
                     {
                         // Each reason is written with a trailing comma, for example
                         // {"reason":"X","id":"5"},{"reason":"Y","id":"7"}, and the last comma is
                         // removed below. Reason names are not escaped.
-                        pausereasonsshort = pausereasonsshort + "{\"reason\":\"" + UnavailableCodes.outStateName + "\",\"id\":\"" + UnavailableCodes.outStateId.ToString() + "\"},";
+                        pauseReasons = pauseReasons + "{\"reason\":\"" + code.outStateName + "\",\"id\":\"" + code.outStateId.ToString() + "\"},";
                     }
                 }
                 // With no codes, the length is zero, the trim is skipped and the list becomes
                 // "[]".
-                if (pausereasonsshort.Length > 0)
+                if (pauseReasons.Length > 0)
                 {
-                    pausereasonsshort = pausereasonsshort.Substring(0, pausereasonsshort.Length - 1);
+                    pauseReasons = pauseReasons.Substring(0, pauseReasons.Length - 1);
                 }
-                pausereasonsshort = "[" + pausereasonsshort + "]";
-                string teamPauseReasons = "{\"type\":\"OnGetTeamPauseReason\",\"PauseReasons\":" + pausereasonsshort + "}";
+                pauseReasons = "[" + pauseReasons + "]";
+                string teamPauseReasons = "{\"type\":\"OnGetTeamPauseReason\",\"PauseReasons\":" + pauseReasons + "}";
                 return teamPauseReasons;
             }
             catch (Exception Exc)
@@ -407,10 +397,10 @@ namespace VelreRa.Nice
 
                 log(type + ">> SessionId [" + ActiveSessionId + "]", "Debug");
 
-                NiceFunctions ShortCode = new NiceFunctions(api_endpoint);
-                string token_nice = ShortCode.GetToken(token_endpoint);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token_nice = objNiceFunctions.GetToken(token_endpoint);
 
-                AddressBooks result = ShortCode.GetAddressBooks(token_nice, AgentID);
+                AddressBooks result = objNiceFunctions.GetAddressBooks(token_nice, AgentID);
                 // Address books are serialized as returned by the platform. If addressBooks is
                 // null, Json.NET writes null into the reply.
                 string addressbooks = Newtonsoft.Json.JsonConvert.SerializeObject(result.addressBooks);

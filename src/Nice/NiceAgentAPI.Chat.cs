@@ -37,22 +37,22 @@ namespace VelreRa.Nice
                     // The transcript is fetched and pushed in the background, so the caller gets
                     // this success reply before the transcript reaches the agent. A transcript that
                     // cannot be read is pushed as an empty one.
-                    Task.Run((Action)(() =>
+                    Task.Run(() =>
                     {
                         string chattranscript = "";
                         HistoricalChatTranscript objHistoricalChatTranscript = objNiceFunctions.GetChatTranscript(strToken, strcontactid);
-                        foreach(Transcript MyTranscript in objHistoricalChatTranscript.transcript?.transcript ?? new System.Collections.Generic.List<Transcript>())
+                        foreach(Transcript transcript in objHistoricalChatTranscript.transcript?.transcript ?? new System.Collections.Generic.List<Transcript>())
                         {
                             // Entries with null or empty text are skipped, so they never appear in
                             // the pushed array.
-                            if(!string.IsNullOrEmpty(MyTranscript.text))
+                            if(!string.IsNullOrEmpty(transcript.text))
                             {
-                                string messageText = MyTranscript.text.Replace("\r", " ").Replace("\n", " ");
+                                string messageText = transcript.text.Replace("\r", " ").Replace("\n", " ");
                                 // Each entry is built by hand as a JSON object, with every value
                                 // escaped through TranscriptJsonString. The timestamp is shifted
                                 // back by the TimeZoneAjust setting: with a setting of 3, a
                                 // timestamp of 15:00 becomes 12:00.
-                                chattranscript = chattranscript + "{\"Message\":" + TranscriptJsonString(messageText) + ",\"TimeStamp\":" + TranscriptJsonString(MyTranscript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust).ToString()) + ",\"PartyType\":" + TranscriptJsonString(Convert.ToString(MyTranscript.partyType)) + "},";
+                                chattranscript = chattranscript + "{\"Message\":" + TranscriptJsonString(messageText) + ",\"TimeStamp\":" + TranscriptJsonString(transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust).ToString()) + ",\"PartyType\":" + TranscriptJsonString(Convert.ToString(transcript.partyType)) + "},";
                             }
                         }
                         if(chattranscript.Length > 0)
@@ -63,18 +63,18 @@ namespace VelreRa.Nice
                             chattranscript = chattranscript.Replace("\r", " ");
                             chattranscript = chattranscript.Replace("\n", " ");
                         }
-                        NameValueCollection sParamentrosN = new NameValueCollection();
+                        NameValueCollection parametros = new NameValueCollection();
 
-                        sParamentrosN["ContactID"] = strcontactid;
+                        parametros["ContactID"] = strcontactid;
                         // With no usable entries this yields "[]", so the agent always receives a
                         // valid array.
                         chattranscript = "[" + chattranscript + "]";
-                        sParamentrosN["historicalchattranscript"] = chattranscript ;
+                        parametros["historicalchattranscript"] = chattranscript ;
                         // The chat state is set before the push, so it is already "OnChat" and
                         // "Message" when the agent receives the transcript.
                         chatState = "OnChat";
                         chatStateLocal = "Message";
-                        string strResult = Jsonsend("OnHistoricalChatTranscript", sParamentrosN);
+                        string strResult = Jsonsend("OnHistoricalChatTranscript", parametros);
                         // Jsonsend sends the array as a quoted string value. Removing the quote
                         // just inside each outer bracket turns it back into a real JSON array.
                         // This only works because TranscriptJsonString keeps brackets out of the
@@ -83,7 +83,7 @@ namespace VelreRa.Nice
                         strResult = strResult.Replace("]\"", "]");
                         log(strResult, "Debug");
                         callback.Send(CreateMessage(strResult));
-                    }));
+                    });
 
                 }
                 else
@@ -114,7 +114,7 @@ namespace VelreRa.Nice
             try
             {
                 type = input.type;
-                string strDialedNumber = input.contactid;
+                string strContactId = input.contactid;
                 string message = input.text;
 
                 // Line breaks become spaces. Semicolons and double quotes are removed, and %, +, #
@@ -132,15 +132,15 @@ namespace VelreRa.Nice
                 string strToken = objNiceFunctions.GetToken(token_endpoint);
 
                 // The logged message is the sanitized text, not the raw input.
-                log(" " + type + " ContactId [" + strDialedNumber + "] Message [" + message + "]", "Debug");
+                log(" " + type + " ContactId [" + strContactId + "] Message [" + message + "]", "Debug");
 
-                if (objNiceFunctions.SendChat(strToken, ActiveSessionId, strDialedNumber, message ))
+                if (objNiceFunctions.SendChat(strToken, ActiveSessionId, strContactId, message ))
                 {
-                    strReturn = Jsonreturn("0", type + " ContactID " + strDialedNumber, type);
+                    strReturn = Jsonreturn("0", type + " ContactID " + strContactId, type);
                 }
                 else
                 {
-                    strReturn = Jsonreturn("-1", type + " ContactID " + strDialedNumber + "Error ", type);
+                    strReturn = Jsonreturn("-1", type + " ContactID " + strContactId + "Error ", type);
                 }
 
             }
@@ -166,7 +166,7 @@ namespace VelreRa.Nice
             {
                 type = input.type;
 
-                string strDialedNumber = input.contactid;
+                string strContactId = input.contactid;
 
                 string strDisposition = input.dispositionid;
               
@@ -175,13 +175,13 @@ namespace VelreRa.Nice
                 string strToken = objNiceFunctions.GetToken(token_endpoint);
 
  
-                if (objNiceFunctions.Disposition(strToken, ActiveSessionId, strDialedNumber, strDisposition))
+                if (objNiceFunctions.Disposition(strToken, ActiveSessionId, strContactId, strDisposition))
                 {
-                    strReturn = Jsonreturn("0", type + " ContactID " + strDialedNumber + " Disposition " + strDisposition, type);
+                    strReturn = Jsonreturn("0", type + " ContactID " + strContactId + " Disposition " + strDisposition, type);
                 }
                 else
                 {
-                    strReturn = Jsonreturn("-1", type + " ContactID " + strDialedNumber + "Error ", type);
+                    strReturn = Jsonreturn("-1", type + " ContactID " + strContactId + "Error ", type);
                 }
 
             }
@@ -202,7 +202,7 @@ namespace VelreRa.Nice
             try
             {
                 type = input.type;
-                string strDialedNumber = input.contactid;
+                string strContactId = input.contactid;
                 string reason = "";
                 // Reason is optional. If the field is missing, the dynamic lookup failure is
                 // swallowed and an empty reason is sent.
@@ -218,13 +218,13 @@ namespace VelreRa.Nice
 
                 string strToken = objNiceFunctions.GetToken(token_endpoint);
 
-                if (objNiceFunctions.EndChat(strToken, ActiveSessionId, strDialedNumber, reason))
+                if (objNiceFunctions.EndChat(strToken, ActiveSessionId, strContactId, reason))
                 {
-                    strReturn = Jsonreturn("0", type + " ContactID " + strDialedNumber, type);
+                    strReturn = Jsonreturn("0", type + " ContactID " + strContactId, type);
                 }
                 else
                 {
-                    strReturn = Jsonreturn("-1", type + " ContactID " + strDialedNumber + "Error ", type);
+                    strReturn = Jsonreturn("-1", type + " ContactID " + strContactId + "Error ", type);
                 }
 
             }
@@ -245,7 +245,7 @@ namespace VelreRa.Nice
             try
             {
                 type = input.type;
-                string strDialedNumber = input.contactid;
+                string strContactId = input.contactid;
                 string targetskillid = "";
                 // Target skill is optional in the same way, and is sent empty if the field is
                 // absent.
@@ -261,13 +261,13 @@ namespace VelreRa.Nice
 
                 string strToken = objNiceFunctions.GetToken(token_endpoint);
 
-                if (objNiceFunctions.TransferChatSkill(strToken, ActiveSessionId, strDialedNumber, targetskillid))
+                if (objNiceFunctions.TransferChatSkill(strToken, ActiveSessionId, strContactId, targetskillid))
                 {
-                    strReturn = Jsonreturn("0", type + " ContactID " + strDialedNumber, type);
+                    strReturn = Jsonreturn("0", type + " ContactID " + strContactId, type);
                 }
                 else
                 {
-                    strReturn = Jsonreturn("-1", type + " ContactID " + strDialedNumber + "Error ", type);
+                    strReturn = Jsonreturn("-1", type + " ContactID " + strContactId + "Error ", type);
                 }
 
             }

@@ -30,20 +30,20 @@ namespace VelreRa.Nice
                 type = input.type;
                 string toaddress = "";
                 string skillid = "";
-                string pContactId = "";
+                string parentContactId = "";
                 string targetAgentId = "";
                 // Keys are matched exactly and case-sensitively; a key that appears twice keeps
                 // its last value, and a value that is not a string becomes null through the "as"
                 // cast.
-                foreach (var Att in input)
+                foreach (var entry in input)
                 {
-                    var name = Att.Key;
-                    var value = Att.Value as String;
+                    var name = entry.Key;
+                    var value = entry.Value as String;
 
                     if (name == "type") { type = value; }
                     if (name == "toaddress") { toaddress = value; }
                     if (name == "skillid") { skillid = value; }
-                    if (name == "parentcontactid") { pContactId = value; }
+                    if (name == "parentcontactid") { parentContactId = value; }
                     // This method looks for "targetAgentid" with a capital A, while
                     // ctimakecallskill and ctimakecallagent look for "targetagentid"; a caller
                     // must send the spelling this method expects or the call falls through to the
@@ -52,14 +52,14 @@ namespace VelreRa.Nice
 
                 }
 
-                NiceFunctions ef = new NiceFunctions(api_endpoint);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
                 // A token is requested on every command, so each call costs one token request
                 // before the actual operation.
-                string token = ef.GetToken(token_endpoint);
+                string token = objNiceFunctions.GetToken(token_endpoint);
                 if (!string.IsNullOrEmpty(targetAgentId))
                 {
-                    log(type + ">> SessionId [" + ActiveSessionId + "] targetAgentId [" + targetAgentId + " [" + pContactId + "]", "Debug");
-                    if (ef.MakecallAgent(token, ActiveSessionId, targetAgentId, pContactId))
+                    log(type + ">> SessionId [" + ActiveSessionId + "] targetAgentId [" + targetAgentId + " [" + parentContactId + "]", "Debug");
+                    if (objNiceFunctions.MakecallAgent(token, ActiveSessionId, targetAgentId, parentContactId))
                     {
                         retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                     }
@@ -70,7 +70,7 @@ namespace VelreRa.Nice
                 }
                 else
                 {
-                    log(type + ">> SessionId [" + ActiveSessionId + "] Destination [" + toaddress + "]" + skillid + pContactId + "]", "Debug");
+                    log(type + ">> SessionId [" + ActiveSessionId + "] Destination [" + toaddress + "]" + skillid + parentContactId + "]", "Debug");
 
                     // Checked only after the token request, so a missing parameter still spends
                     // one token call.
@@ -85,7 +85,7 @@ namespace VelreRa.Nice
                     }
                     else
                     {
-                        if (ef.Makecall(token, ActiveSessionId, skillid, toaddress, pContactId))
+                        if (objNiceFunctions.Makecall(token, ActiveSessionId, skillid, toaddress, parentContactId))
                         {
                             retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                         }
@@ -108,7 +108,7 @@ namespace VelreRa.Nice
 
         /// <summary>
         /// Routes the session to a skill; only skillid is required and passed on. toaddress,
-        /// pContactId and targetAgentId are parsed and logged but not sent.
+        /// parentContactId and targetAgentId are parsed and logged but not sent.
         /// </summary>
         public string ctimakecallskill(dynamic input) // toskill
         {
@@ -120,25 +120,25 @@ namespace VelreRa.Nice
                 type = input.type;
                 string toaddress = "";
                 string skillid = "";
-                string pContactId = "";
+                string parentContactId = "";
                 string targetAgentId = "";
-                foreach (var Att in input)
+                foreach (var entry in input)
                 {
-                    var name = Att.Key;
-                    var value = Att.Value as String;
+                    var name = entry.Key;
+                    var value = entry.Value as String;
 
                     if (name == "type") { type = value; }
                     if (name == "toaddress") { toaddress = value; }
                     if (name == "skillid") { skillid = value; }
-                    if (name == "parentcontactid") { pContactId = value; }
+                    if (name == "parentcontactid") { parentContactId = value; }
                     if (name == "targetagentid") { targetAgentId = value; }
 
                 }
 
-                NiceFunctions ef = new NiceFunctions(api_endpoint);
-                string token = ef.GetToken(token_endpoint);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token = objNiceFunctions.GetToken(token_endpoint);
 
-                log(type + ">> SessionId [" + ActiveSessionId + "] Destination [" + toaddress + "]" + skillid + pContactId + "]", "Debug");
+                log(type + ">> SessionId [" + ActiveSessionId + "] Destination [" + toaddress + "]" + skillid + parentContactId + "]", "Debug");
                 if (string.IsNullOrEmpty(skillid))
                 {
                     log(type + " Erro: falta parametros", "Debug");
@@ -147,7 +147,7 @@ namespace VelreRa.Nice
                 }
                 else
                 {
-                    if (ef.MakecallSkill(token, ActiveSessionId, skillid))
+                    if (objNiceFunctions.MakecallSkill(token, ActiveSessionId, skillid))
                     {
                         retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                     }
@@ -182,32 +182,32 @@ namespace VelreRa.Nice
                 type = input.type;
                 string toaddress = "";
                 string skillid = "";
-                string pContactId = "";
+                string parentContactId = "";
                 string targetAgentId = "";
-                foreach (var Att in input)
+                foreach (var entry in input)
                 {
-                    var name = Att.Key;
-                    var value = Att.Value as String;
+                    var name = entry.Key;
+                    var value = entry.Value as String;
 
                     if (name == "type") { type = value; }
                     if (name == "toaddress") { toaddress = value; }
                     if (name == "skillid") { skillid = value; }
-                    if (name == "parentcontactid") { pContactId = value; }
+                    if (name == "parentcontactid") { parentContactId = value; }
                     if (name == "targetagentid") { targetAgentId = value; }
 
                 }
 
-                NiceFunctions ef = new NiceFunctions(api_endpoint);
-                string token = ef.GetToken(token_endpoint);
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token = objNiceFunctions.GetToken(token_endpoint);
                 // Checked after the token request, so a rejected call still costs one token fetch.
                 if (string.IsNullOrEmpty(targetAgentId))
                 {
                     log(type + " Erro: falta parametros", "Debug");
                     return Jsonreturn("-1", type + " Erro: ", type);
                 }
-                log(type + ">> SessionId [" + ActiveSessionId + "] targetAgentId [" + targetAgentId + " [" + pContactId + "]", "Debug");
+                log(type + ">> SessionId [" + ActiveSessionId + "] targetAgentId [" + targetAgentId + " [" + parentContactId + "]", "Debug");
 
-                if (ef.MakecallAgent(token, ActiveSessionId, targetAgentId, pContactId))
+                if (objNiceFunctions.MakecallAgent(token, ActiveSessionId, targetAgentId, parentContactId))
                 {
                     retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
@@ -239,9 +239,9 @@ namespace VelreRa.Nice
             {
                 type = input.type;
 
-                NiceFunctions ef = new NiceFunctions(api_endpoint);
-                string token = ef.GetToken(token_endpoint);
-                if (ef.Hangup(token, ActiveSessionId, ContactId))
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token = objNiceFunctions.GetToken(token_endpoint);
+                if (objNiceFunctions.Hangup(token, ActiveSessionId, ContactId))
                 {
                     retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
@@ -284,10 +284,10 @@ namespace VelreRa.Nice
                 string p7 = "";
                 string p8 = "";
                 string p9 = "";
-                foreach (var Att in input)
+                foreach (var entry in input)
                 {
-                    var name = Att.Key;
-                    var value = Att.Value as String;
+                    var name = entry.Key;
+                    var value = entry.Value as String;
                     // Logs every key and value at Debug level, including any data carried in
                     // p1..p9.
                     log(type + ">> key [" + name + "] value [" + value + "] ", "Debug");
@@ -319,9 +319,9 @@ namespace VelreRa.Nice
 
 
 
-                NiceFunctions ef = new NiceFunctions(api_endpoint);
-                string token = ef.GetToken(token_endpoint);
-                if (ef.Signal(token, contactid, p1, p2, p3, p4, p5, p6, p7, p8, p9))
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token = objNiceFunctions.GetToken(token_endpoint);
+                if (objNiceFunctions.Signal(token, contactid, p1, p2, p3, p4, p5, p6, p7, p8, p9))
                 {
                     retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
@@ -375,9 +375,9 @@ namespace VelreRa.Nice
             {
                 type = input.type;
 
-                NiceFunctions ef = new NiceFunctions(api_endpoint);
-                string token = ef.GetToken(token_endpoint);
-                if (ef.resume(token, ActiveSessionId, ContactId))
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token = objNiceFunctions.GetToken(token_endpoint);
+                if (objNiceFunctions.resume(token, ActiveSessionId, ContactId))
                 {
                     retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }
@@ -410,9 +410,9 @@ namespace VelreRa.Nice
             {
                 type = input.type;
 
-                NiceFunctions ef = new NiceFunctions(api_endpoint);
-                string token = ef.GetToken(token_endpoint);
-                if (ef.Hold(token, ActiveSessionId, ContactId))
+                NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
+                string token = objNiceFunctions.GetToken(token_endpoint);
+                if (objNiceFunctions.Hold(token, ActiveSessionId, ContactId))
                 {
                     retorno = Jsonreturn("0", type + " - AgentID:" + AgentID, type);
                 }

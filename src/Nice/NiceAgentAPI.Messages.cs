@@ -19,40 +19,40 @@ namespace VelreRa.Nice
     {
         public string mute(dynamic input)
         {
-            string input_request = "";
+            string type = "";
             string returntext = "";
             try
             {
-                input_request = input.type;
+                type = input.type;
 
                 NiceFunctions nice_api = new NiceFunctions(api_endpoint);
                 var token = nice_api.GetToken(token_endpoint);
-                if (nice_api.Mute(token, ActiveSessionId)) { returntext = Jsonreturn("0", input_request + " Mute ", input_request); }
-                else { returntext = Jsonreturn("-1", input_request + " Mute Error ", input_request); }            
+                if (nice_api.Mute(token, ActiveSessionId)) { returntext = Jsonreturn("0", type + " Mute ", type); }
+                else { returntext = Jsonreturn("-1", type + " Mute Error ", type); }            
             }
             catch (Exception exp) {
-                log(input_request + " Erro: " + exp.Message, "Debug");
-                returntext = Jsonreturn("-1", input_request + " Erro: " + exp.Message, input_request);
+                log(type + " Erro: " + exp.Message, "Debug");
+                returntext = Jsonreturn("-1", type + " Erro: " + exp.Message, type);
             }
             return returntext;
         }
 
         public string unmute(dynamic input)
         {
-            string input_request = "";
+            string type = "";
             string returntext = "";
             try
             {
-                input_request = input.type;
+                type = input.type;
 
                 NiceFunctions nice_api = new NiceFunctions(api_endpoint);
                 var token = nice_api.GetToken(token_endpoint);
-                if (nice_api.UnMute(token, ActiveSessionId)) { returntext = Jsonreturn("0", input_request + " UnMute ", input_request); }
-                else { returntext = Jsonreturn("-1", input_request + " UnMute Error ", input_request); }              
+                if (nice_api.UnMute(token, ActiveSessionId)) { returntext = Jsonreturn("0", type + " UnMute ", type); }
+                else { returntext = Jsonreturn("-1", type + " UnMute Error ", type); }              
             }
             catch (Exception exp) {
-                log(input_request + " Erro: " + exp.Message, "Debug");
-                returntext = Jsonreturn("-1", input_request + " Erro: " + exp.Message, input_request);
+                log(type + " Erro: " + exp.Message, "Debug");
+                returntext = Jsonreturn("-1", type + " Erro: " + exp.Message, type);
             }
             return returntext;
         }
@@ -60,12 +60,12 @@ namespace VelreRa.Nice
 
         public string historicalchat(dynamic input)
         {
-            string input_request = "";
+            string type = "";
             string returntext = "";
             string resposta_listtranscript = "";
             try
             {
-                input_request = input.type;
+                type = input.type;
                 string contactid = input.contactid;
                 string roomid = input.roomid;
 
@@ -98,12 +98,12 @@ namespace VelreRa.Nice
 
                 log(message_chat, "Debug");
                 callback.Send(CreateMessage(message_chat));
-                returntext = Jsonreturn("0", input_request, input_request);
+                returntext = Jsonreturn("0", type, type);
             }
             catch (Exception e)
             {
-                log(input_request + " Erro: " + e.Message + " " + resposta_listtranscript, "Debug");
-                returntext = Jsonreturn("-1", input_request + " Erro: " + e.Message, input_request);
+                log(type + " Erro: " + e.Message + " " + resposta_listtranscript, "Debug");
+                returntext = Jsonreturn("-1", type + " Erro: " + e.Message, type);
             }
             return returntext;
         }
@@ -145,8 +145,7 @@ namespace VelreRa.Nice
                 salida = "{\"type\":\"" + functionname + "\"";
                 foreach (string key in parameters.AllKeys)
                 {
-                    string valor = "";                    
-                    valor = parameters[key];
+                    string valor = parameters[key];
                     if (key == "message") { valor = valor.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?><ErrorCode xmlns=\"http://www.ecma-international.org/standards/ecma-323/csta/ed3\">",""); valor= valor.Replace("</ErrorCode>", ""); }
                     // A pre-built array ("[{...") goes in as it is; callers unquote it afterwards.
                     salida += ",\"" + key + "\":" + (valor != null && valor.StartsWith("[{") ? "\"" + valor + "\"" : JsonConvert.ToString(valor ?? ""));
@@ -172,7 +171,7 @@ namespace VelreRa.Nice
             }
             catch (Exception e)
             {
-                log("CreateMessageErr " + e.Message.ToString(), "Debug");
+                log("CreateMessageErr " + e.Message, "Debug");
                 return null;
             }
         }

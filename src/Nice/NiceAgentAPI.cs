@@ -82,7 +82,7 @@ namespace VelreRa.Nice
         {
             BeldevelCTIServiceLog.LogWS.LogMessageToFile("NiceAgentAPI [" + this.SessionID + "]", "Debug");
 		 
-            string strExc = "";
+            string strProgress = "";
             try
             {
                 NiceFunctions objNiceFunctions = new NiceFunctions(api_endpoint);
@@ -105,7 +105,7 @@ namespace VelreRa.Nice
                     // AgentID is only set at login, so the tenant's codes are loaded here; ctilogin
                     // replaces them with the agent's team's.
                     lstunavailableCodes objUnavailableCodes = objNiceFunctions.GetUnavailableCodes(strToken);
-                    strExc = strExc + "unavailableCodes:" + objUnavailableCodes.unavailableCodes.Count().ToString();
+                    strProgress = strProgress + "unavailableCodes:" + objUnavailableCodes.unavailableCodes.Count().ToString();
                     foreach(UnavailableCode objUnavailableCode in objUnavailableCodes.unavailableCodes)
                     {
                         // The "DISPONIVEL" code is left out of the pause list because going
@@ -114,7 +114,7 @@ namespace VelreRa.Nice
                         // excluded.
                         if(objUnavailableCode.outStateName.ToUpper() != "DISPONIVEL")
                         {
-                            strExc = strExc + ";outStateName:" + objUnavailableCode.outStateName;
+                            strProgress = strProgress + ";outStateName:" + objUnavailableCode.outStateName;
                             // Each pause reason is appended as a JSON object followed by a comma,
                             // for example {"reason":"Lunch","id":"12"}, and the trailing comma is
                             // cut off below. Names are inserted without escaping, so a quote
@@ -122,31 +122,31 @@ namespace VelreRa.Nice
                             PauseReasons = PauseReasons + "{\"reason\":\"" + objUnavailableCode.outStateName + "\",\"id\":\"" + objUnavailableCode.outStateId.ToString() + "\"},";
                         }
                     }
-                    strExc = strExc + ";pausereason:;" + PauseReasons.Length.ToString();
+                    strProgress = strProgress + ";pausereason:;" + PauseReasons.Length.ToString();
                     // The last character is removed only when something was appended, so an empty
                     // list yields "[]" and not "[" followed by a stray character removal on an
                     // empty string, which would throw.
                     if(PauseReasons.Length > 0)
                     {
-                        strExc = strExc + ";pausereasonjson>> " + PauseReasons + ";" + PauseReasons.Length.ToString() + ";" + (PauseReasons.Length - 1).ToString();
+                        strProgress = strProgress + ";pausereasonjson>> " + PauseReasons + ";" + PauseReasons.Length.ToString() + ";" + (PauseReasons.Length - 1).ToString();
                         // This removes the single trailing comma left by the loop, for example
                         // "{a},{b}," becomes "{a},{b}".
                         PauseReasons = PauseReasons.Substring(0, PauseReasons.Length - 1);
                     }
                     PauseReasons = "[" + PauseReasons + "]";
-                    strExc = strExc + ";pausereasonjson<< " + PauseReasons + ";" + PauseReasons.Length.ToString() + ";" + (PauseReasons.Length - 1).ToString();
+                    strProgress = strProgress + ";pausereasonjson<< " + PauseReasons + ";" + PauseReasons.Length.ToString() + ";" + (PauseReasons.Length - 1).ToString();
                     log("PauseReasons [" + PauseReasons + "]", "Debug");
 
                     objWorkflow = objNiceFunctions.GetWorkflows(strToken);
                     lstSkills = objNiceFunctions.GetSkills(strToken, "");
 
-                    strExc += ";TransferInfo>>";
+                    strProgress += ";TransferInfo>>";
                     // When TransferInfo is on, transfer targets come from the platform (email and
                     // chat skills plus every address book entry); otherwise they are read from
                     // RemoteConfig.json in the application root.
                     if (VelreRa.Properties.Settings.Default.TransferInfo)
                     {
-                        strExc += ";TransferInfo";
+                        strProgress += ";TransferInfo";
                         foreach (Skill objSkill in lstSkills.skills)
                         {
                             // Only media type ids "3" and "4" are offered as transfer
@@ -161,7 +161,7 @@ namespace VelreRa.Nice
                                                 "},";
                             }
                         }                        
-                        strExc = strExc + ";TransferInfo(1): " + MatrizTransf;
+                        strProgress = strProgress + ";TransferInfo(1): " + MatrizTransf;
                         AddressBooks objAddressBooks = objNiceFunctions.GetAddressBooks(strToken);
                         foreach (AddressBook objAddressBook in objAddressBooks.addressBooks)
                         {
@@ -181,7 +181,7 @@ namespace VelreRa.Nice
                                 }                                
                             }
                         }
-                        strExc = strExc + ";TransferInfo(2): " + MatrizTransf;
+                        strProgress = strProgress + ";TransferInfo(2): " + MatrizTransf;
                         // Same trailing-comma trim as for the pause reasons; with no skills and no
                         // address book entries the result is "[]".
                         if (MatrizTransf.Length > 0)
@@ -190,7 +190,7 @@ namespace VelreRa.Nice
 
                         }
                         MatrizTransf = "[" + MatrizTransf + "]";
-                        strExc = strExc + ";TransferInfo<< " + MatrizTransf;
+                        strProgress = strProgress + ";TransferInfo<< " + MatrizTransf;
                     }
                     else
                     {
@@ -221,9 +221,9 @@ namespace VelreRa.Nice
             }
             catch (Exception ex)
             {
-                // strExc accumulates the progress of the constructor so the error log shows how
-                // far loading got before the exception.
-                BeldevelCTIServiceLog.LogWS.LogMessageToFile("NiceAgentAPI [" + this.SessionID + "] [" + strExc + "] - " + ex.Message, "Error");
+                // strProgress accumulates the progress of the constructor so the error log shows
+                // how far loading got before the exception.
+                BeldevelCTIServiceLog.LogWS.LogMessageToFile("NiceAgentAPI [" + this.SessionID + "] [" + strProgress + "] - " + ex.Message, "Error");
             }
         }
 
@@ -241,7 +241,7 @@ namespace VelreRa.Nice
             }
             catch (Exception ex)
             {
-                BeldevelCTIServiceLog.LogWS.LogMessageToFile("UnNiceAgentAPI " + ex.Message.ToString(), "Error");
+                BeldevelCTIServiceLog.LogWS.LogMessageToFile("UnNiceAgentAPI " + ex.Message, "Error");
             }
         }
 
@@ -310,7 +310,7 @@ namespace VelreRa.Nice
                         foreach (Event objEvent in objNextEvent.events)
                         {
                             log(" objNextEvent [" + objEvent.Type + "]", "Debug");
-                            string cm = "";
+                            string chatText = "";
                             switch (objEvent.Type)
                             {
                                 case "Mute":
@@ -510,19 +510,19 @@ namespace VelreRa.Nice
                                             // after spaces are removed.
                                             if ((objEvent.ScreenPopUrl ?? "").IndexOf("U_CONTACTHISTORY") >= 0)
                                             {
-                                                string U_CONTACTHISTORY = objEvent.ScreenPopUrl;
-                                                string[] opU_CONTACTHISTORY = U_CONTACTHISTORY.Split('|');
-                                                foreach (var item in opU_CONTACTHISTORY)
+                                                string screenPopUrl = objEvent.ScreenPopUrl;
+                                                string[] screenPopPairs = screenPopUrl.Split('|');
+                                                foreach (var item in screenPopPairs)
                                                 {
-                                                    var opvar = item.Split(':');
-                                                    if (opvar[0] == "U_CONTACTHISTORY")
+                                                    var pair = item.Split(':');
+                                                    if (pair[0] == "U_CONTACTHISTORY")
                                                     {
-                                                        var opvarvalue = opvar[1].Split(',');
-                                                        foreach (var valuehistory in opvarvalue)
+                                                        var historyContactIds = pair[1].Split(',');
+                                                        foreach (var historyId in historyContactIds)
                                                         {
-                                                            var valuehistorynew = valuehistory.Replace(" ", "");
-                                                            HistoricalChatTranscript aHistoricalChatTranscript = objNiceFunctions.GetHistoricalChatTranscript(strToken, valuehistorynew);
-                                                            Boolean isTrancript = false;
+                                                            var historyContactId = historyId.Replace(" ", "");
+                                                            HistoricalChatTranscript aHistoricalChatTranscript = objNiceFunctions.GetHistoricalChatTranscript(strToken, historyContactId);
+                                                            Boolean hasTranscript = false;
                                                             foreach (var transcript in aHistoricalChatTranscript.transcript?.transcript ?? new System.Collections.Generic.List<Transcript>())
                                                             {
                                                                 if (!string.IsNullOrEmpty(transcript.text))
@@ -534,21 +534,21 @@ namespace VelreRa.Nice
                                                                     // hours, for example 15:00 with an adjust of 3
                                                                     // becomes 12:00.
                                                                     transcripts = transcripts + "{\"Message\":" + TranscriptJsonString(transcript.text, StringEscapeHandling.EscapeHtml) + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
-                                                                    isTrancript = true;
+                                                                    hasTranscript = true;
                                                                 }
                                                             }
                                                             // When the historical transcript has no text, the
                                                             // live chat transcript for the same id is tried as a
                                                             // fallback.
-                                                            if (!isTrancript)
+                                                            if (!hasTranscript)
                                                             {
-                                                                HistoricalChatTranscript aChatTranscript = objNiceFunctions.GetChatTranscript(strToken, valuehistorynew);
+                                                                HistoricalChatTranscript aChatTranscript = objNiceFunctions.GetChatTranscript(strToken, historyContactId);
                                                                 foreach (var transcript in aChatTranscript.transcript?.transcript ?? new System.Collections.Generic.List<Transcript>())
                                                                 {
                                                                 if (!string.IsNullOrEmpty(transcript.text))
                                                                     {
                                                                         transcripts = transcripts + "{\"Message\":" + TranscriptJsonString(transcript.text, StringEscapeHandling.EscapeHtml) + ",\"TimeStamp\":\"" + transcript.timestamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust) + "\",\"PartyType\":\"" + transcript.partyType + "\"}" + ",";
-                                                                        isTrancript = true;
+                                                                        hasTranscript = true;
                                                                     }
                                                                 }
                                                             }
@@ -667,24 +667,24 @@ namespace VelreRa.Nice
                                 case "TextMessage":
                                     chatState = "OnChat";
                                     chatStateLocal = "Message";
-                                    cm = objEvent.Message;
+                                    chatText = objEvent.Message;
                                     // Quotes are removed rather than escaped, so a customer
                                     // message that contains quotes reaches the browser without
                                     // them.
-                                    cm = cm.Replace("\n", " ");
-                                    cm = cm.Replace("\r", " ");
-                                    cm = cm.Replace("\"", "");
+                                    chatText = chatText.Replace("\n", " ");
+                                    chatText = chatText.Replace("\r", " ");
+                                    chatText = chatText.Replace("\"", "");
                                     dataChat["Label"] = objEvent.Label;
                                     dataChat["RoomId"] = objEvent.RoomId;
-                                    dataChat["Message"] = cm;
+                                    dataChat["Message"] = chatText;
                                     // This applies the same TimeZoneAjust shift as the
                                     // transcripts. The timestamp is formatted with the server's
                                     // current culture.
                                     dataChat["TimeStamp"] = objEvent.TimeStamp.AddHours(-VelreRa.Properties.Settings.Default.TimeZoneAjust).ToString();
                                     dataChat["PartyType"] = objEvent.PartyType;
-                                    string strSendx = Jsonsend("OnMessageChat", dataChat);
-                                    callback.Send(CreateMessage(strSendx));
-                                    log(strSendx, "Debug");
+                                    string strSendChat = Jsonsend("OnMessageChat", dataChat);
+                                    callback.Send(CreateMessage(strSendChat));
+                                    log(strSendChat, "Debug");
                                     break;
                                 default:
                                     break;
@@ -941,17 +941,17 @@ namespace VelreRa.Nice
             }
             catch (Exception ex)
             {
-                BeldevelCTIServiceLog.LogWS.LogMessageToFile("ToolbarDisplay " + ex.Message.ToString(), "Debug");
+                BeldevelCTIServiceLog.LogWS.LogMessageToFile("ToolbarDisplay " + ex.Message, "Debug");
             }
             String strOnGetAgentState = Jsonsend("OnGetAgentState", data);
             // This unquotes the PauseReason and MatrizTransf arrays that Jsonsend serialised as
             // strings; empty "[]" lists stay quoted.
             strOnGetAgentState = strOnGetAgentState.Replace("\"[{", "[{");
             strOnGetAgentState = strOnGetAgentState.Replace("}]\"", "}]");
-            return (strOnGetAgentState);
+            return strOnGetAgentState;
         }
 
-        public void log(string logMessagex, string strType = "Debug")
+        public void log(string logMessage, string strType = "Debug")
         {
             if (!String.IsNullOrEmpty(this.SessionID))
             {
@@ -960,7 +960,7 @@ namespace VelreRa.Nice
                 // not at position 0. Nothing is logged while SessionID is empty, which includes
                 // the constructor's early calls.
                 if (this.SessionID.IndexOf("id=") > 0) uidlog = this.SessionID.Substring(this.SessionID.IndexOf("id=") + 3, (this.SessionID.Length - (this.SessionID.IndexOf("id=") + 3)));
-                BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + uidlog + "]" + logMessagex, strType);
+                BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + uidlog + "]" + logMessage, strType);
             }
         }
     }

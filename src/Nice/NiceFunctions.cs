@@ -36,12 +36,12 @@ namespace VelreRa.Nice
             {
                 //   *** HTTP REQUEST GET A TOKEN ***
 
-                string strURLToken = MakeRequestToken(url, "POST", "", strId,Properties.Settings.Default.Authorization, "Basic");
+                string strTokenJson = MakeRequestToken(url, "POST", "", strId,Properties.Settings.Default.Authorization, "Basic");
 
                 // If MakeRequestToken returned "", deserialization yields null. Reading
                 // access_token then throws, which the catch below turns into a "" result.
-                Token data2 = JsonConvert.DeserializeObject<Token>(strURLToken, converter);
-                strResult = data2.access_token;
+                Token tokenResponse = JsonConvert.DeserializeObject<Token>(strTokenJson, converter);
+                strResult = tokenResponse.access_token;
             }
             catch (Exception ex)
             {
@@ -336,9 +336,9 @@ namespace VelreRa.Nice
             {
                 // The host comes from the URLNiceAPIHost setting rather than from api_endpoint.
                 string strNiceURLAPI = Properties.Settings.Default.URLNiceAPIHost + Properties.Settings.Default.URLNiceAPInew;
-                string strQueryAgents = "security-profiles/" + securityProfileId;
+                string strQuerySecurityProfile = "security-profiles/" + securityProfileId;
 
-                var strURLResult = MakeRequest(strNiceURLAPI, "GET", strQueryAgents, null, token);
+                var strURLResult = MakeRequest(strNiceURLAPI, "GET", strQuerySecurityProfile, null, token);
 
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
@@ -359,9 +359,9 @@ namespace VelreRa.Nice
             try
             {
                 string strNiceURLAPI = Properties.Settings.Default.URLNiceAPIHost + Properties.Settings.Default.URLNiceAPInew;
-                string strQueryAgents = "campaigns/" + campaignId + "/skills";
+                string strQueryCampaignSkills = "campaigns/" + campaignId + "/skills";
 
-                var strURLResult = MakeRequest(strNiceURLAPI, "GET", strQueryAgents, null, token);
+                var strURLResult = MakeRequest(strNiceURLAPI, "GET", strQueryCampaignSkills, null, token);
 
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
@@ -509,48 +509,48 @@ namespace VelreRa.Nice
         /// </summary>
         public bool ChangeState(string token, string SessionId, string state, string reason)
         {
-            bool strResult = false;
+            bool result = false;
             
             try
             {
-                string strQueryDispositions = "agent-sessions/" + SessionId + "/state?state=" + state;
+                string strQueryState = "agent-sessions/" + SessionId + "/state?state=" + state;
                 if (!string.IsNullOrEmpty(reason))
                 {
-                    strQueryDispositions = strQueryDispositions + "&reason=" + reason;
+                    strQueryState = strQueryState + "&reason=" + reason;
                 }
-                var strURLResult = MakeRequest(api_endpoint, "POST", strQueryDispositions, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strQueryState, null, token);
 
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("ChangeState " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool MakecallSkill(string token, string SessionId, string SkillId)
         {
             //*** HTTP REQUEST MAKECALLSKILL ***
-            bool strResult = false;
+            bool result = false;
             try
             {
                 //dial-skill
-                string strURLMAkecallSkill = "agent-sessions/" + SessionId + "/dial-skill?skillid=" + SkillId;
+                string strURLMakecallSkill = "agent-sessions/" + SessionId + "/dial-skill?skillid=" + SkillId;
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLMAkecallSkill, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strURLMakecallSkill, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("MakecallSkill " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         /// <summary>
         /// Unlike the other commands, this returns true only when a non-empty body is returned that
@@ -558,25 +558,25 @@ namespace VelreRa.Nice
         /// </summary>
         public bool MakecallAgent(string token, string SessionId, string agentId, string parentContactId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
                 //dial-agent
                 string strpostdata = "{\r\n  \"targetAgentId\": \"" + agentId + "\",\r\n  \"parentContactId\": \"" + parentContactId + "\"\r\n}";
 
-                string strURLMAkecallSkill = "agent-sessions/" + SessionId + "/dial-agent";
+                string strURLMakecallAgent = "agent-sessions/" + SessionId + "/dial-agent";
 
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLMAkecallSkill, strpostdata, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strURLMakecallAgent, strpostdata, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                     if (strURLResult.IndexOf("Invalid state") >= 0)
                     {
-                        strResult = false;
+                        result = false;
                     }
                     else
                     {
-                        strResult = true;
+                        result = true;
                     }
 
                 }
@@ -585,13 +585,13 @@ namespace VelreRa.Nice
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("MakecallSkill " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
 
         public bool Makecall(string token, string SessionId,string skillId, string toAddress, string parentContactId="")
         {
             //*** HTTP REQUEST MAKECALL ***
-            bool strResult = false;
+            bool result = false;
             try
             {
                 string strURLMakecall = "agent-sessions/" + SessionId + "/dial-phone";
@@ -606,17 +606,17 @@ namespace VelreRa.Nice
                 {
                
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Makecall " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool Signal(string token, string ContactId = "", string strp1="", string strp2 = "", string strp3 = "", string strp4 = "", string strp5 = "", string strp6 = "", string strp7 = "", string strp8 = "", string strp9 = "")
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
                 string strURLSignal = "interactions/" + ContactId + "/signal?p1=" + WebUtility.UrlEncode(strp1) + "&p2=" + WebUtility.UrlEncode(strp2) + "&p3=" + WebUtility.UrlEncode(strp3) + "&p4=" + WebUtility.UrlEncode(strp4) + "&p5=" + WebUtility.UrlEncode(strp5) + "&p6=" + WebUtility.UrlEncode(strp6) + "&p7=" + WebUtility.UrlEncode(strp7) + "&p8=" + WebUtility.UrlEncode(strp8) + "&p9=" + WebUtility.UrlEncode(strp9);
@@ -626,185 +626,185 @@ namespace VelreRa.Nice
                 {
                   
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Signal " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool Conferencecall(string token, string SessionId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/interactions/conference-calls";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/conference-calls";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
 
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Conferencecall " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
 
         public bool AcceptConsult(string token, string SessionId, string ContactId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/accept-consult";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/accept-consult";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("AcceptConsult " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool SendDtmf(string token, string SessionId, string dtmfSequence)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/send-dtmf?dtmfSequence=" + dtmfSequence + "&toneDurationMS=" + Properties.Settings.Default.toneDurationMS + "&toneSpacingMS=" + Properties.Settings.Default.toneSpacingMS;
+                string strRoute = "agent-sessions/" + SessionId + "/send-dtmf?dtmfSequence=" + dtmfSequence + "&toneDurationMS=" + Properties.Settings.Default.toneDurationMS + "&toneSpacingMS=" + Properties.Settings.Default.toneSpacingMS;
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("AcceptConsult " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool TransferCall(string token, string SessionId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/interactions/transfer-calls";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/transfer-calls";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 { }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("TransferCall " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool Hangup(string token, string SessionId, string ContactId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/end";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/end";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Hangup " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool Answer(string token, string SessionId, string ContactId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/accept";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/accept";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Hangup " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool Hold(string token, string SessionId, string ContactId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/hold";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/hold";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Hangup " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool resume(string token, string SessionId, string ContactId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/resume";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/resume";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Hangup " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool Logout(string token, string agentid)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agents/" + agentid + "/logout";
+                string strRoute = "agents/" + agentid + "/logout";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Logout " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public HistoricalChatTranscript GetHistoricalChatTranscript(string token, string ContactId)
         {
@@ -812,8 +812,8 @@ namespace VelreRa.Nice
             
             try
             {
-                string strQueryRO = "contacts/" + ContactId + "/historical-chat-transcript";
-                var strURLResult = MakeRequest(api_endpoint, "GET", strQueryRO, null, token);
+                string strQueryTranscript = "contacts/" + ContactId + "/historical-chat-transcript";
+                var strURLResult = MakeRequest(api_endpoint, "GET", strQueryTranscript, null, token);
 
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
@@ -834,8 +834,8 @@ namespace VelreRa.Nice
             
             try
             {
-                string strQueryRO = "contacts/" + ContactId + "/chat-transcript";
-                var strURLResult = MakeRequest(api_endpoint, "GET", strQueryRO, null, token);
+                string strQueryTranscript = "contacts/" + ContactId + "/chat-transcript";
+                var strURLResult = MakeRequest(api_endpoint, "GET", strQueryTranscript, null, token);
 
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
@@ -853,164 +853,164 @@ namespace VelreRa.Nice
         public bool AcceptChat(string token, string SessionId, string ContactId)
         {
             //*** HTTP REQUEST AcceptChat ***
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/accept";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/accept";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
-                strResult = true;
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("AcceptChat " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool SendChat(string token, string SessionId, string ContactId, string strText)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
                 // The contact is activated before sending, so the text goes to this contact. The
                 // result of the activation is not checked.
-                string strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/activate";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/activate";
 
                 //*** HTTP REQUEST ACTIVATE CONTACT ***
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
 
-                strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/send-chat-text?chatText=" + strText;
+                strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/send-chat-text?chatText=" + strText;
 
                 //*** HTTP REQUEST POST CHATMESSAGE ***
-                 strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
-                strResult = true;
+                 strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("SendChat " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool EndChat(string token, string SessionId, string ContactId, string reason = "")
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("\tEndChat ContactId [" + ContactId + "] reason [" + reason + "]", "Debug");
 
-                string strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/activate";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/activate";
 
                 //*** HTTP REQUEST ACTIVATE CONTACT ***
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                     if (!string.IsNullOrEmpty(reason))
                     {
                         // Sends the reason as custom data in the p5 slot before the chat is ended.
                         // The value is appended to the query string unencoded.
-                        strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/custom-data?data=p5=" + reason;
+                        strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/custom-data?data=p5=" + reason;
 
-                        var strURLResult2 = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
+                        var strURLResult2 = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                         VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("\tTimeout API custom-data Result " + strURLResult2, "Debug");
                     }
 
 
                     // The end request is sent even if the activation or custom-data calls failed.
-                    strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/end";
+                    strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/end";
 
-                    strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
-                strResult = true;
+                    strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("SendChat " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
 
         public bool TransferChatSkill(string token, string SessionId, string ContactId, string targetSkillId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("\tTransferChatSkill ContactId [" + ContactId + "] targetSkillId [" + targetSkillId + "]", "Debug");
                 // The contact is activated first, the same way as in SendChat and EndChat, before
                 // the transfer request is sent.
-                string strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/activate";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/activate";
 
                 //*** HTTP REQUEST ACTIVATE CONTACT ***
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
-                    strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/transfer-chat-to-skill?targetSkillId=" + targetSkillId;
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
+                    strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/transfer-chat-to-skill?targetSkillId=" + targetSkillId;
 
-                     strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, null, token);
-                strResult = true;
+                     strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("TransferChatSkill " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public bool Disposition(string token, string SessionId, string ContactId, string DispositionId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
                 // DispositionId is inserted unquoted, so it must be numeric for the body to be
                 // valid JSON.
                 string strpostdata = "{\"primaryDispositionId\": " + DispositionId + "}";
 
-                string strURLBreapInt = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/disposition";
+                string strRoute = "agent-sessions/" + SessionId + "/interactions/" + ContactId + "/disposition";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLBreapInt, strpostdata, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, strpostdata, token);
 
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Disposition " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
 
         public bool UnMute(string token, string SessionId)
         {
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/agent-phone/unmute";
+                string strRoute = "agent-sessions/" + SessionId + "/agent-phone/unmute";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                     
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("UnMute " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
 
         public bool Mute(string token, string SessionId)
         { 
-            bool strResult = false;
+            bool result = false;
             try
             {
-                string strURLConferencecall = "agent-sessions/" + SessionId + "/agent-phone/mute";
+                string strRoute = "agent-sessions/" + SessionId + "/agent-phone/mute";
 
-                var strURLResult = MakeRequest(api_endpoint, "POST", strURLConferencecall, null, token);
+                var strURLResult = MakeRequest(api_endpoint, "POST", strRoute, null, token);
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
                     
                 }
-                strResult = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("Mute " + ex.Message, "Error");
             }
-            return strResult;
+            return result;
         }
         public Skills GetSkills(string token, string Skill = "")
         {
@@ -1192,8 +1192,8 @@ namespace VelreRa.Nice
 
             try
             {
-                string strQueryAgents = "workflow-data/list/1";
-                var strURLResult = MakeRequest(api_endpoint, "GET", strQueryAgents, null, token);
+                string strQueryWorkflows = "workflow-data/list/1";
+                var strURLResult = MakeRequest(api_endpoint, "GET", strQueryWorkflows, null, token);
 
                 if (!string.IsNullOrEmpty(strURLResult))
                 {
@@ -1304,16 +1304,15 @@ namespace VelreRa.Nice
                     }
                     
 
-                    string[] iniciosegundos, mm, ss;
+                    string[] iniciosegundos, hourParts, minuteParts;
 
                     int dd = 0;
                     int hh = 0;
                     int m = 0;
-                    int s = 0;
-                    // At this point strilli holds only the rounding carry, 0 or 1. The whole
+                    // At this point seconds holds only the rounding carry, 0 or 1. The whole
                     // seconds parsed below are added to it, so by the time the total is computed
-                    // it holds the full seconds count, not milliseconds.
-                    int strilli = Convert.ToInt32(strmilisegundos);
+                    // it holds the full seconds count.
+                    int seconds = Convert.ToInt32(strmilisegundos);
 
 
                     // The "> 0" test means a designator at index 0 is ignored. For example, "D"
@@ -1332,9 +1331,9 @@ namespace VelreRa.Nice
 
                     if (strTime.IndexOf("H") > 0)
                     {
-                        mm = strTime.Split('H');
-                        strTime = strTime.Replace(mm[0] + "H", "");
-                        if (!string.IsNullOrEmpty(mm[0])) hh = Convert.ToInt32(mm[0]);
+                        hourParts = strTime.Split('H');
+                        strTime = strTime.Replace(hourParts[0] + "H", "");
+                        if (!string.IsNullOrEmpty(hourParts[0])) hh = Convert.ToInt32(hourParts[0]);
                     }
                         
 
@@ -1343,18 +1342,18 @@ namespace VelreRa.Nice
                     // only the minutes are counted.
                     if (strTime.IndexOf("M") > 0)
                     {
-                        ss = strTime.Split('M');
-                        if (!string.IsNullOrEmpty(ss[0])) m = Convert.ToInt32(ss[0]);
+                        minuteParts = strTime.Split('M');
+                        if (!string.IsNullOrEmpty(minuteParts[0])) m = Convert.ToInt32(minuteParts[0]);
 
                         // Removing "S" and then cutting at the dot leaves whole seconds only. The
                         // fractional part has already been turned into the 0/1 rounding carry
                         // above.
-                        ss[1] = ss[1].Replace("S", "");
-                        if (ss[1].IndexOf(".") >= 0)
+                        minuteParts[1] = minuteParts[1].Replace("S", "");
+                        if (minuteParts[1].IndexOf(".") >= 0)
                         {
-                            ss[1] = ss[1].Substring(0, ss[1].IndexOf("."));
+                            minuteParts[1] = minuteParts[1].Substring(0, minuteParts[1].IndexOf("."));
                         }
-                        if (!string.IsNullOrEmpty(ss[1])) strilli = strilli + Convert.ToInt32(ss[1]);
+                        if (!string.IsNullOrEmpty(minuteParts[1])) seconds = seconds + Convert.ToInt32(minuteParts[1]);
 
                     }
                     else if (strTime.IndexOf("S") > 0)
@@ -1364,13 +1363,13 @@ namespace VelreRa.Nice
                         {
                             iniciosegundos[0] = iniciosegundos[0].Substring(0, iniciosegundos[0].IndexOf("."));
                         }
-                        if (!string.IsNullOrEmpty(iniciosegundos[0])) strilli = strilli + Convert.ToInt32(iniciosegundos[0]);
+                        if (!string.IsNullOrEmpty(iniciosegundos[0])) seconds = seconds + Convert.ToInt32(iniciosegundos[0]);
                     }
 
                     // Uses int arithmetic. Example: "P1DT2H" gives 86400 + 7200 = 93600. Any parse
                     // failure is caught below and returns 0, so a malformed value cannot be told
                     // apart from a zero duration.
-                    res = ((dd * 86400)  + (hh * 3600) + (m * 60) + strilli);
+                    res = ((dd * 86400)  + (hh * 3600) + (m * 60) + seconds);
                 }
                 catch (Exception ex)
                 {
