@@ -44,7 +44,7 @@ namespace VelreRa.Avaya
         private System.DateTime tmrStartConnect;
         private System.DateTime tmrEndConnected;
         private TelephonyCallState DMCC_currentCallState;
-        public string Extenstion { get; set; }
+        public string Extension { get; set; }
         public string Password { get; set; }
         public string SessionID { get; set; }
         public string OperatorID { get; set; }
@@ -60,7 +60,7 @@ namespace VelreRa.Avaya
         private bool recorderOnHook = true;
         private bool originatorIdle = true;
         private string localIpAddress = null;
-        private string SessionId = null;
+        private string applicationSessionId = null;
         private string ActiveCallDeviceId { get; set; }
         private string HeldCallDeviceId { get; set; }
         /// <summary>
@@ -237,7 +237,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Err)
             {
-                log("DisposeErr " + Err.Message.ToString(), "Error");
+                log("DisposeErr " + Err.Message, "Error");
             }
         }
 
@@ -252,7 +252,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception er)
             {
-                log("DMCCInterfaceErr " + er.Message.ToString(), "Error");
+                log("DMCCInterfaceErr " + er.Message, "Error");
             }
         }
         #endregion
@@ -266,7 +266,7 @@ namespace VelreRa.Avaya
         /// because the test is "&gt; 0". A null SessionID throws, and that line is then dropped
         /// silently.
         /// </summary>
-        public void log(string logMessagex, string logtipo)
+        public void log(string logMessage, string logtipo)
         {
             try
             {
@@ -278,7 +278,7 @@ namespace VelreRa.Avaya
                     logNumber = SessionID.Substring(SessionID.IndexOf("id=") + 3, SessionID.Length - (SessionID.IndexOf("id=") + 3));
 
                 //MASTER LOG
-                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + logNumber + "]" + logMessagex, logtipo);
+                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + logNumber + "]" + logMessage, logtipo);
             }
             catch (Exception ex)
             {
@@ -295,14 +295,11 @@ namespace VelreRa.Avaya
         {
             try
             {
-                if (DMCCTextFrame != null)
-                {
-                    DMCCTextFrame?.Invoke(this, new TextFrameEventArgs(text));
-                }
+                DMCCTextFrame?.Invoke(this, new TextFrameEventArgs(text));
             }
             catch (Exception er)
             {
-                log("OnDMCCTextFrameErr " + er.Message.ToString(), "Debug");
+                log("OnDMCCTextFrameErr " + er.Message, "Debug");
 
             }
         }
@@ -339,7 +336,7 @@ namespace VelreRa.Avaya
                 foreach (String key in parameters.AllKeys)
                 {
                     string value;
-                    value = value = parameters[key];
+                    value = parameters[key];
 
                     // CSTA error messages arrive wrapped in the ECMA-323 XML element. Only the
                     // opening and closing tags are removed, which leaves the bare error code as
@@ -395,7 +392,7 @@ namespace VelreRa.Avaya
                     new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStartMonitorResponseHandler((s, a) => getThirdPartyCallController_OnStartMonitorResponse(s, (global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ThirdPartyCallControlCommonResponseArgs)a));
                 ServiceProvider.getThirdPartyCallController.OnAgentWorkingAfterCallEvent += new global::Avaya.ApplicationEnablement.DMCC.AgentWorkingAfterCallEventHandler(getThirdPartyCallController_OnAgentWorkingAfterCallEvent);
                 ServiceProvider.getThirdPartyCallController.OnStopMonitorResponse +=
-                    new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStopMonitorResponseHandler(getThirdPartyCallController_OnStopDeviceResponse);
+                    new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStopMonitorResponseHandler(getThirdPartyCallController_OnStopMonitorResponse);
                 ServiceProvider.getThirdPartyCallController.OnSingleStepConferenceCallResponse += new global::Avaya.ApplicationEnablement.DMCC.SingleStepConferenceCallResponseHandler(getThirdPartyCallController_OnSingleStepConferenceCallResponse);
                 ServiceProvider.getThirdPartyCallController.OnSnapshotDeviceResponse +=
                     new global::Avaya.ApplicationEnablement.DMCC.SnapshotDeviceResponseHandler(getThirdPartyCallController_OnSnapshotDeviceResponse);
@@ -436,7 +433,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception er)
             {
-                log("InitializeCallbacksErr " + er.Message.ToString(), "Error");
+                log("InitializeCallbacksErr " + er.Message, "Error");
             }
         }
 
@@ -485,7 +482,7 @@ namespace VelreRa.Avaya
                     this.serviceProvider.getThirdPartyCallController.OnAgentWorkingAfterCallEvent -= new global::Avaya.ApplicationEnablement.DMCC.AgentWorkingAfterCallEventHandler(getThirdPartyCallController_OnAgentWorkingAfterCallEvent);
 
                     Err += "OnStopMonitorResponse,";
-                    this.serviceProvider.getThirdPartyCallController.OnStopMonitorResponse -= new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStopMonitorResponseHandler(getThirdPartyCallController_OnStopDeviceResponse);
+                    this.serviceProvider.getThirdPartyCallController.OnStopMonitorResponse -= new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallControlStopMonitorResponseHandler(getThirdPartyCallController_OnStopMonitorResponse);
 
                     Err += "OnSingleStepConferenceCallResponse,";
                     this.serviceProvider.getThirdPartyCallController.OnSingleStepConferenceCallResponse -= new global::Avaya.ApplicationEnablement.DMCC.SingleStepConferenceCallResponseHandler(getThirdPartyCallController_OnSingleStepConferenceCallResponse);
@@ -601,7 +598,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-                log("OnXmlMessageReceivedEventMethodErr " + Erro.Message.ToString(), "Error");
+                log("OnXmlMessageReceivedEventMethodErr " + Erro.Message, "Error");
             }
         }
         #endregion
@@ -614,8 +611,7 @@ namespace VelreRa.Avaya
             {
                 NameValueCollection parameters = new NameValueCollection();
 
-                string strSend = "";
-                strSend = Jsonsend("OnResetApplicationSession", parameters);
+                string strSend = Jsonsend("OnResetApplicationSession", parameters);
 
 
                 Task.Factory.StartNew(() =>
@@ -635,7 +631,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-                log("OnGetCallInformationResponseErr " + Erro.Message.ToString(), "Error");
+                log("OnGetCallInformationResponseErr " + Erro.Message, "Error");
             }
         }
 
@@ -658,7 +654,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-                log("OnGetCallInformationResponseErr " + Erro.Message.ToString(), "Error");
+                log("OnGetCallInformationResponseErr " + Erro.Message, "Error");
             }
         }
 
@@ -692,8 +688,6 @@ namespace VelreRa.Avaya
                     // The catch block below repeats these state resets, so the toolbar shows the
                     // agent logged off even if a later step throws.
                     loggedOnState = "false";
-
-                    loggedOnState = "false";
                     agentState = "agentNull";
                     talkState = "";
                     workMode = "";
@@ -711,9 +705,9 @@ namespace VelreRa.Avaya
 
                     // serviceProvider may already be null here if FinalizeCallbacks has run first;
                     // the resulting exception falls through to the catch block.
-                    string SsessionID = serviceProvider.getSessionId.ToString();
+                    string strSessionId = serviceProvider.getSessionId.ToString();
 
-                    log("ServiceProvider_OnStopApplicationSessionResponse << Session ID [" + SsessionID + "]", "Debug");
+                    log("ServiceProvider_OnStopApplicationSessionResponse << Session ID [" + strSessionId + "]", "Debug");
 
                 }
                 catch (Exception Erro)
@@ -721,10 +715,8 @@ namespace VelreRa.Avaya
 
                     {
 
-                        log("ServiceProvider_OnStopApplicationSessionResponseErr " + Erro.Message.ToString(), "Error");
+                        log("ServiceProvider_OnStopApplicationSessionResponseErr " + Erro.Message, "Error");
 
-
-                        loggedOnState = "false";
 
                         loggedOnState = "false";
                         agentState = "agentNull";
@@ -759,8 +751,7 @@ namespace VelreRa.Avaya
 
                 NameValueCollection parameters = new NameValueCollection();
                 parameters["eventcti"] = "OnServerConnectionDownEvent";
-                string strSend = "";
-                strSend = Jsonsend("CSTAErrorCode", parameters);
+                string strSend = Jsonsend("CSTAErrorCode", parameters);
                 log(strRetorno, "Debug");
 
                 // These "Undefined" values are overwritten a few lines below before ToolbarDisplay
@@ -770,8 +761,7 @@ namespace VelreRa.Avaya
                 workMode = "Undefined";
                 talkState = "Undefined";
 
-                parameters["message"] = "[" + AgentID + "] Extension [" + Extenstion + "]";
-                strSend = "";
+                parameters["message"] = "[" + AgentID + "] Extension [" + Extension + "]";
                 strSend = Jsonsend("OnLogout", parameters);
 
                 Task.Factory.StartNew(() =>
@@ -798,7 +788,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-                log("ServiceProvider_OnServerConnectionDownEventErr " + Erro.Message.ToString(), "Debug");
+                log("ServiceProvider_OnServerConnectionDownEventErr " + Erro.Message, "Debug");
             }
         }
 
@@ -830,13 +820,13 @@ namespace VelreRa.Avaya
                 objDB.SessionRemove(AgentID, SessionID, "AVAYA");
 
 
-                parameters["message"] = "[" + AgentID + "] Extension [" + Extenstion + "]";
+                parameters["message"] = "[" + AgentID + "] Extension [" + Extension + "]";
                 strSend = Jsonsend("OnLogout", parameters);
 
             }
             catch (Exception Erro)
             {
-                log("ServiceProvider_OnSystemRegisterCancelResponseErr " + Erro.Message.ToString(), "Debug");
+                log("ServiceProvider_OnSystemRegisterCancelResponseErr " + Erro.Message, "Debug");
             }
         }
 
@@ -860,12 +850,12 @@ namespace VelreRa.Avaya
                 workMode = "Undefined";
                 talkState = "Undefined";
                 objDB.SessionRemove(AgentID, SessionID, "AVAYA");
-                parameters["message"] = "[" + AgentID + "] Extension [" + Extenstion + "]";
+                parameters["message"] = "[" + AgentID + "] Extension [" + Extension + "]";
                 strSend = Jsonsend("OnLogout", parameters);
             }
             catch (Exception Erro)
             {
-                log("ServiceProvider_OnSystemRegisterAbortEventErr " + Erro.Message.ToString(), "Debug");
+                log("ServiceProvider_OnSystemRegisterAbortEventErr " + Erro.Message, "Debug");
             }
         }
 
@@ -889,12 +879,12 @@ namespace VelreRa.Avaya
                 workMode = "Undefined";
                 talkState = "Undefined";
                 objDB.SessionRemove(AgentID, SessionID, "AVAYA");
-                parameters["message"] = "[" + AgentID + "] Extension [" + Extenstion + "]";
+                parameters["message"] = "[" + AgentID + "] Extension [" + Extension + "]";
                 strSend = Jsonsend("OnLogout", parameters);
             }
             catch (Exception Erro)
             {
-                log("ServiceProvider_OnSystemRegisterResponseErr " + Erro.Message.ToString(), "Debug");
+                log("ServiceProvider_OnSystemRegisterResponseErr " + Erro.Message, "Debug");
             }
         }
 
@@ -925,12 +915,12 @@ namespace VelreRa.Avaya
                 {
 
                     string strRetorno = "ServiceProvider_OnStartApplicationSessionResponse [" + e.getSessionId.ToString() + "]";
-                    SessionId = e.getSessionId.ToString();
+                    applicationSessionId = e.getSessionId.ToString();
                     log(strRetorno, "Debug");
                 }
                 catch (Exception Erro)
                 {
-                    log("ServiceProvider_StartApplicationSessionResponse_Error " + Erro.Message.ToString(), "FATAL");
+                    log("ServiceProvider_StartApplicationSessionResponse_Error " + Erro.Message, "FATAL");
                 }
             }
         }
@@ -976,12 +966,12 @@ namespace VelreRa.Avaya
                 }
                 else
                 {
-                    string SsessionID = serviceProvider.getSessionId.ToString();
+                    string strSessionId = serviceProvider.getSessionId.ToString();
 
-                    string strRetorno = "getThirdPartyCallController_OnStartMonitorResponse [" + SsessionID + "]"; ;
+                    string strRetorno = "getThirdPartyCallController_OnStartMonitorResponse [" + strSessionId + "]"; ;
                     log(strRetorno, "Debug");
 
-                    serviceProvider.getThirdPartyCallController.SnapshotDevice(Extenstion + ":" + cmName + ":" + cmIpAddr + ":0", null);
+                    serviceProvider.getThirdPartyCallController.SnapshotDevice(Extension + ":" + cmName + ":" + cmIpAddr + ":0", null);
 
                 }
             }
@@ -1020,7 +1010,7 @@ namespace VelreRa.Avaya
                 {
                     OnDMCCTextFrame("getThirdPartyCallController_HeldEventErr [" + Erro.Message + "]");
                 });
-                log("getThirdPartyCallController_HeldEventErr [" + Erro.Message.ToString() + "]", "Debug");
+                log("getThirdPartyCallController_HeldEventErr [" + Erro.Message + "]", "Debug");
             }
         }
 
@@ -1076,8 +1066,6 @@ namespace VelreRa.Avaya
                     }
                 }
 
-                string strCallIDTmpDrop = e.getDroppedConnectionId.getCallId.ToString();
-
                 log(
                     "getThirdPartyCallController_OnConnectionClearedEvent " +
                     "CallID [" + e.getDroppedConnectionId.getCallId.ToString() + "] " +
@@ -1105,7 +1093,7 @@ namespace VelreRa.Avaya
                     "blnCallbackActive [" + blnCallbackActive.ToString() + "] " +
                     "blnCallbackStart [" + blnCallbackStart.ToString() + "] " +
                     "blnCallbackDial [" + blnCallbackDial.ToString() + "] " +
-                    "Extenstion [" + Extenstion + "] " +
+                    "Extenstion [" + Extension + "] " +
                     "strDeviceDrop [" + strDeviceDrop + "] " +
                     "tmrdif [" + tmrdif.ToString() + "]"
                     , "Debug");
@@ -1113,7 +1101,7 @@ namespace VelreRa.Avaya
                 // callback running, far party dropped, duration over intShortcall) OR (a callback
                 // is running and its call was dialled). The second branch fires every time a
                 // dialled callback call clears, whatever its length.
-                if (blnCallbackActive == true && blnCallbackStart == false && Extenstion != strDeviceDrop && tmrdif > intShortcall || (blnCallbackStart == true && blnCallbackDial == true))
+                if (blnCallbackActive == true && blnCallbackStart == false && Extension != strDeviceDrop && tmrdif > intShortcall || (blnCallbackStart == true && blnCallbackDial == true))
                 {
                     log("getThirdPartyCallController_OnConnectionClearedEvent Callback >> " +
                         "Tries [" + intTryCallback + "]"
@@ -1165,7 +1153,7 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
                 string strSend = "getThirdPartyCallController_ConnectionClearedEventErr[" + Erro.Message + "]";
-                log("getThirdPartyCallController_ConnectionClearedEventErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_ConnectionClearedEventErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1199,7 +1187,7 @@ namespace VelreRa.Avaya
                 }
 
 
-                log("getThirdPartyCallController_RetrievedEventErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_RetrievedEventErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1229,7 +1217,7 @@ namespace VelreRa.Avaya
                 {
                     OnDMCCTextFrame("getThirdPartyCallController_TransferredEventErr [" + Erro.Message + "]");
                 });
-                log("getThirdPartyCallController_TransferredEventErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_TransferredEventErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1252,7 +1240,7 @@ namespace VelreRa.Avaya
                 {
                     OnDMCCTextFrame("getThirdPartyCallController_HoldCallResponseErr [" + Erro.Message + "]");
                 });
-                log("getThirdPartyCallController_HoldCallResponseErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_HoldCallResponseErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1287,7 +1275,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_ClearConnectionResponseErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_ClearConnectionResponseErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1316,7 +1304,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_ClearCallResponseErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_ClearCallResponseErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1342,7 +1330,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_AnswerCallResponseErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_AnswerCallResponseErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1358,24 +1346,24 @@ namespace VelreRa.Avaya
             {
                 pCallbackHistory.nat_timestamp = System.DateTime.Now;
 
-                string StrTransfer = e.getCallingDeviceId.ToString();
-                StrTransfer = StrTransfer.Substring(0, StrTransfer.IndexOf(":"));
+                string strCallingExtension = e.getCallingDeviceId.ToString();
+                strCallingExtension = strCallingExtension.Substring(0, strCallingExtension.IndexOf(":"));
 
                 NameValueCollection parameters = new NameValueCollection();
 
-                parameters["DisplayInfo"] = "Discando " + StrTransfer;
+                parameters["DisplayInfo"] = "Discando " + strCallingExtension;
 
-                parameters["ANI"] = StrTransfer;
+                parameters["ANI"] = strCallingExtension;
 
-                string BlindCalledDeviceId = e.getCalledDeviceId.ToString();
+                string strCalledExtension = e.getCalledDeviceId.ToString();
 
                 // A called device without a colon is passed through unchanged.
-                if (BlindCalledDeviceId.IndexOf(":") >= 0)
+                if (strCalledExtension.IndexOf(":") >= 0)
                 {
-                    BlindCalledDeviceId = e.getCalledDeviceId.Substring(0, e.getCalledDeviceId.IndexOf(":"));
+                    strCalledExtension = e.getCalledDeviceId.Substring(0, e.getCalledDeviceId.IndexOf(":"));
                 }
 
-                parameters["CalledDeviceId"] = BlindCalledDeviceId;
+                parameters["CalledDeviceId"] = strCalledExtension;
                 parameters["CallID"] = e.getOriginatedConnectionId.getCallId.ToString();
                 string strSend = Jsonsend("OnOriginated", parameters);
 
@@ -1419,7 +1407,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_OnCallClearedEventErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_OnCallClearedEventErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1444,7 +1432,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_OnQueuedEventErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_OnQueuedEventErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1470,7 +1458,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_OnFailedEventErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_OnFailedEventErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1496,7 +1484,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_SingleStepTransferCallResponseErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_SingleStepTransferCallResponseErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1538,7 +1526,7 @@ namespace VelreRa.Avaya
             {
                 {
                     string strSend = "getThirdPartyCallController_OnConsultationCallResponseErr [" + Erro.Message + "]";
-                    log("getThirdPartyCallController_OnConsultationCallResponseErr [" + Erro.Message.ToString() + "]", "Error");
+                    log("getThirdPartyCallController_OnConsultationCallResponseErr [" + Erro.Message + "]", "Error");
                 }
             }
         }
@@ -1577,7 +1565,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_OnMakeCallResponseErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_OnMakeCallResponseErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1594,19 +1582,19 @@ namespace VelreRa.Avaya
 
                 NameValueCollection parameters = new NameValueCollection();
 
-                string StrTransfer = e.getCallingDeviceId.Substring(0, e.getCallingDeviceId.IndexOf(":"));
+                string strCallingExtension = e.getCallingDeviceId.Substring(0, e.getCallingDeviceId.IndexOf(":"));
                 parameters["CallID"] = e.getEstablishedConnectionId.getCallId.ToString();
-                string BlindCalledDeviceIdTr = e.getCalledDeviceId.ToString();
+                string strCalledExtension = e.getCalledDeviceId.ToString();
 
-                if (BlindCalledDeviceIdTr.IndexOf(":") >= 0)
+                if (strCalledExtension.IndexOf(":") >= 0)
                 {
-                    BlindCalledDeviceIdTr = e.getCalledDeviceId.Substring(0, e.getCalledDeviceId.IndexOf(":"));
+                    strCalledExtension = e.getCalledDeviceId.Substring(0, e.getCalledDeviceId.IndexOf(":"));
                 }
 
-                parameters["CalledDeviceId"] = BlindCalledDeviceIdTr;
+                parameters["CalledDeviceId"] = strCalledExtension;
                 parameters["CallState"] = e.getLocalConnectionInfo.ToString();
                 parameters["UCID"] = e.getGloballyUniqueCallLinkageID.ToString();
-                CalledDeviceId = BlindCalledDeviceIdTr;
+                CalledDeviceId = strCalledExtension;
 
                 // During a callback dial, the UCID is recorded as the callback's name and the
                 // callback is marked realized for the history record.
@@ -1633,25 +1621,23 @@ namespace VelreRa.Avaya
                 }
                 CallStateLocal = e.getLocalConnectionInfo.ToString();
 
-                log("getThirdPartyCallController_OnEstablishedEvent [" + StrTransfer + "] " +
-                    "Extension [" + Extenstion + "]"
+                log("getThirdPartyCallController_OnEstablishedEvent [" + strCallingExtension + "] " +
+                    "Extension [" + Extension + "]"
                    , "Debug");
 
-                if (StrTransfer != Extenstion)
+                if (strCallingExtension != Extension)
                 {
                     strTransferUUI = e.getUserData.getUserDataAsString.ToString();
                     // OnEstablished carries the decoded UUI when there is one, else an empty UUI.
                     if (strTransferUUI.Length > 0)
                     {
-                        string outA = DecodeASCII(strTransferUUI);
-                        parameters["UUI"] = outA;
-                        log("getThirdPartyCallController_OnEstablishedEvent [" + StrTransfer + "] " +
-                         "Extension [" + Extenstion + "] " +
-                         "UUI ASC [" + outA + "]"
+                        string strDecodedUUI = DecodeASCII(strTransferUUI);
+                        parameters["UUI"] = strDecodedUUI;
+                        log("getThirdPartyCallController_OnEstablishedEvent [" + strCallingExtension + "] " +
+                         "Extension [" + Extension + "] " +
+                         "UUI ASC [" + strDecodedUUI + "]"
 
                         , "Debug");
-
-                        string[] arrheader = outA.Split(new string[] { ";" }, StringSplitOptions.None);
 
                         strSend = Jsonsend("OnEstablished", parameters);
 
@@ -1665,8 +1651,8 @@ namespace VelreRa.Avaya
                 }
                 else
                 {
-                    string outA = DecodeASCII(strTransferUUI);
-                    parameters["UUI"] = outA;
+                    string strDecodedUUI = DecodeASCII(strTransferUUI);
+                    parameters["UUI"] = strDecodedUUI;
                     strSend = Jsonsend("OnOriginated", parameters);
                 }
                 Task.Factory.StartNew(() =>
@@ -1686,7 +1672,7 @@ namespace VelreRa.Avaya
                         OnDMCCTextFrame(strSend);
                     });
                 }
-                log("getThirdPartyCallController_EstablishedEventErr [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_EstablishedEventErr [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1700,21 +1686,21 @@ namespace VelreRa.Avaya
 
                 // Requires the calling device id to contain a colon; otherwise Substring(0, -1)
                 // throws and the event is only logged.
-                string StrTransfer = e.getCallingDeviceId.Substring(0, e.getCallingDeviceId.IndexOf(":"));
+                string strCallingExtension = e.getCallingDeviceId.Substring(0, e.getCallingDeviceId.IndexOf(":"));
 
                 parameters["CallID"] = e.getConnectionId.getCallId.ToString();
-                string BlindCalledDeviceIdTr = e.getCalledDeviceId.ToString();
+                string strCalledExtension = e.getCalledDeviceId.ToString();
 
-                if (BlindCalledDeviceIdTr.IndexOf(":") >= 0)
+                if (strCalledExtension.IndexOf(":") >= 0)
                 {
-                    BlindCalledDeviceIdTr = e.getCalledDeviceId.Substring(0, e.getCalledDeviceId.IndexOf(":"));
+                    strCalledExtension = e.getCalledDeviceId.Substring(0, e.getCalledDeviceId.IndexOf(":"));
                 }
 
-                parameters["CalledDeviceId"] = BlindCalledDeviceIdTr;
+                parameters["CalledDeviceId"] = strCalledExtension;
                 parameters["CallState"] = e.getLocalConnectionInfo.ToString();
                 parameters["UCID"] = e.getGloballyUniqueCallLinkageID.ToString();
 
-                string strMonitorCallid = ((global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ThirdPartyCallControlCommonEventArgs)e).getMonitorId.ToString();
+                string strMonitorId = ((global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ThirdPartyCallControlCommonEventArgs)e).getMonitorId.ToString();
 
                 if (blnCallbackDial)
                 {
@@ -1734,26 +1720,25 @@ namespace VelreRa.Avaya
                 }
                 ActiveCallCallId = e.getConnectionId.getCallId.ToString();
                 ActiveCallDeviceId = e.getCalledDeviceId.ToString();
-                string L_callingDeviceId = e.getCallingDeviceId.ToString();
                 CallStateLocal = e.getLocalConnectionInfo.ToString();
-                log("getThirdPartyCallController_OnDeliveredEvent [" + StrTransfer + "] " +
-                    "Extension [" + Extenstion + "] " +
+                log("getThirdPartyCallController_OnDeliveredEvent [" + strCallingExtension + "] " +
+                    "Extension [" + Extension + "] " +
                     "monitorCrossRefID [" + monitorCrossRefID + "] " +
-                    "monitor [" + strMonitorCallid + "]"
+                    "monitor [" + strMonitorId + "]"
                    , "Debug");
 
                 // A call that arrives from another device stores its UUI in strTransferUUI, but
                 // only when the UUI is not empty. DMCCConsultationCall can then pass that UUI on
                 // when no UUI is given.
-                if (StrTransfer != Extenstion)
+                if (strCallingExtension != Extension)
                 {
-                    string strTransferUUIz = e.getUserData.getUserDataAsString.ToString();
+                    string strIncomingUUI = e.getUserData.getUserDataAsString.ToString();
 
-                    if (strTransferUUIz.Length > 0)
+                    if (strIncomingUUI.Length > 0)
                     {
-                        strTransferUUI = strTransferUUIz;
+                        strTransferUUI = strIncomingUUI;
 
-                        parameters["UUI"] = DecodeASCII(strTransferUUIz);
+                        parameters["UUI"] = DecodeASCII(strIncomingUUI);
                     }
                     else
                     {
@@ -1763,8 +1748,8 @@ namespace VelreRa.Avaya
                 }
                 else
                 {
-                    string outA = DecodeASCII(strTransferUUI);
-                    parameters["UUI"] = outA;
+                    string strDecodedUUI = DecodeASCII(strTransferUUI);
+                    parameters["UUI"] = strDecodedUUI;
                     strSend = Jsonsend("OnOriginated", parameters);
                 }
 
@@ -1775,7 +1760,7 @@ namespace VelreRa.Avaya
                 // monitor. The text is rewritten so the page treats it as OnEstablished. Replace
                 // is a plain text substitution, so it also changes a matching substring inside any
                 // value.
-                if (monitorCrossRefID != strMonitorCallid)
+                if (monitorCrossRefID != strMonitorId)
                 {
                     strSend = strSend.Replace("OnDelivered", "OnEstablished");
                 }
@@ -1786,7 +1771,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-                log("getThirdPartyCallController_DeliveredEventError [" + Erro.Message.ToString() + "]", "Error");
+                log("getThirdPartyCallController_DeliveredEventError [" + Erro.Message + "]", "Error");
             }
         }
 
@@ -1819,7 +1804,7 @@ namespace VelreRa.Avaya
                     parameters["reasonCode"] = e.getAgentInfo.getReasonCode.ToString();
                     if (agentName.Length <= 1)
                     {
-                        DMCCCallInformation(Extenstion);
+                        DMCCCallInformation(Extension);
                     }
                     else
                     {
@@ -1848,9 +1833,7 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
                 {
-                    log("getThirdPartyCallController_OnGetAgentStateResponseErr [" + Erro.Message.ToString() + "]", "Error");
-
-                    loggedOnState = "false";
+                    log("getThirdPartyCallController_OnGetAgentStateResponseErr [" + Erro.Message + "]", "Error");
 
                     loggedOnState = "false";
                     agentState = "agentNull";
@@ -1903,7 +1886,7 @@ namespace VelreRa.Avaya
                         isSendMatriz = false;
                         objDB.SessionRemove(AgentID, SessionID, "AVAYA");
 
-                        parameters["message"] = "[" + AgentID + "] Extension [" + Extenstion + "]";
+                        parameters["message"] = "[" + AgentID + "] Extension [" + Extension + "]";
                         strSend = Jsonsend("OnLogout", parameters);
                         Task.Factory.StartNew(() =>
                         {
@@ -1911,7 +1894,7 @@ namespace VelreRa.Avaya
                         });
                     }
 
-                    DMCCGetStateAgent(AgentID, Extenstion);
+                    DMCCGetStateAgent(AgentID, Extension);
 
                     return;
                 }
@@ -1924,7 +1907,7 @@ namespace VelreRa.Avaya
                     {
                         string strLogout = Jsonsend("OnLogout", parameters);
                         Task.Factory.StartNew(() => { OnDMCCTextFrame(strLogout); });
-                        DMCCGetStateAgent(AgentID, Extenstion);
+                        DMCCGetStateAgent(AgentID, Extension);
 
                         isSendMatriz = false;
                     }
@@ -1949,7 +1932,7 @@ namespace VelreRa.Avaya
                 parameterserr["eventcti"] = "OnSetAgentStateResponse";
                 string strSenderr = Jsonsend("CSTAErrorCode", parameterserr);
                 OnDMCCTextFrame(strSenderr);
-                DMCCGetStateAgent(AgentID, Extenstion);
+                DMCCGetStateAgent(AgentID, Extension);
 
 
                 log("getThirdPartyCallController_SetAgentStateResponseError (ii) [" + e.getError.ToString() + "]", "Error");
@@ -1988,13 +1971,13 @@ namespace VelreRa.Avaya
             }
         }
 
-        private void getThirdPartyCallController_OnStopDeviceResponse(object sender, global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ThirdPartyCallControlStopMonitorResponseArgs e)
+        private void getThirdPartyCallController_OnStopMonitorResponse(object sender, global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ThirdPartyCallControlStopMonitorResponseArgs e)
         {
             try
             {
                 NameValueCollection parameters = new NameValueCollection();
                 parameters["AgentID"] = AgentID;
-                parameters["DeviceId"] = Extenstion;
+                parameters["DeviceId"] = Extension;
                 string strSend = Jsonsend("OnStopDeviceResponse", parameters);
                 Task.Factory.StartNew(() =>
                 {
@@ -2021,7 +2004,7 @@ namespace VelreRa.Avaya
                     OnDMCCTextFrame(strSend);
                 });
                 log("getThirdPartyCallController_OnAgentReadyEvent ", "Debug");
-                DMCCCallInformation(Extenstion);
+                DMCCCallInformation(Extension);
             }
             catch (Exception Erro)
             {
@@ -2041,7 +2024,7 @@ namespace VelreRa.Avaya
                     OnDMCCTextFrame(strSend);
                 });
                 log("getThirdPartyCallController_OnAgentReadyEvent ", "Debug");
-                DMCCCallInformation(Extenstion);
+                DMCCCallInformation(Extension);
             }
             catch (Exception Erro)
             {
@@ -2061,7 +2044,7 @@ namespace VelreRa.Avaya
                     OnDMCCTextFrame(strSend);
                 });
                 log("getThirdPartyCallController_OnAgentLoggedOnEvent ", "Debug");
-                DMCCCallInformation(Extenstion);
+                DMCCCallInformation(Extension);
             }
             catch (Exception Erro)
             {
@@ -2088,62 +2071,62 @@ namespace VelreRa.Avaya
                     return;
                 }
 
-                List<global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.SnapshotDeviceResponseArgs.DeviceInfo> dilist;
+                List<global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.SnapshotDeviceResponseArgs.DeviceInfo> deviceInfoList;
 
-                dilist = e.getDeviceInfoList;
+                deviceInfoList = e.getDeviceInfoList;
 
-                for (int n = 0; n < dilist.Count; n++)
+                for (int n = 0; n < deviceInfoList.Count; n++)
                 {
-                    global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.SnapshotDeviceResponseArgs.DeviceInfo aninfo = e.getDeviceInfoList[n];
+                    global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.SnapshotDeviceResponseArgs.DeviceInfo deviceInfo = e.getDeviceInfoList[n];
 
 
-                    int lcx;
-                    string strcheck = "";
-                    for (lcx = 0; lcx < aninfo.getLocalConnectionStateList.Count; lcx++)
+                    int i;
+                    string strHeldCallId = "";
+                    for (i = 0; i < deviceInfo.getLocalConnectionStateList.Count; i++)
                     {
-                        string strSend = aninfo.getLocalConnectionStateList[lcx].ToString();
+                        string strSend = deviceInfo.getLocalConnectionStateList[i].ToString();
 
                         log("getThirdPartyCallController_OnSnapshotDeviceResponse State [" + strSend + "]", "Debug");
                         // Connection states that are literally "null" belong to empty call
                         // appearances and are skipped.
-                        if (aninfo.getLocalConnectionStateList[lcx].ToString() == "null")
+                        if (deviceInfo.getLocalConnectionStateList[i].ToString() == "null")
                         {
                             continue;
                         }
                         else
                         {
 
-                            if (aninfo.getLocalConnectionStateList[lcx].ToString() == "hold")
+                            if (deviceInfo.getLocalConnectionStateList[i].ToString() == "hold")
                             {
-                                HeldCallCallId = aninfo.getConnectionId.getCallId.ToString();
+                                HeldCallCallId = deviceInfo.getConnectionId.getCallId.ToString();
 
-                                strcheck = aninfo.getConnectionId.getCallId.ToString();
+                                strHeldCallId = deviceInfo.getConnectionId.getCallId.ToString();
                                 NameValueCollection parameters = new NameValueCollection();
-                                parameters["CallIDHeld"] = aninfo.getConnectionId.getCallId.ToString();
+                                parameters["CallIDHeld"] = deviceInfo.getConnectionId.getCallId.ToString();
 
                                 strSend = Jsonsend("OnSnapshotDevice", parameters);
                                 Task.Factory.StartNew(() =>
                                 {
                                     OnDMCCTextFrame(strSend);
                                 });
-                                DMCCGetStateAgent(AgentID, Extenstion);
+                                DMCCGetStateAgent(AgentID, Extension);
                             }
 
-                            if (aninfo.getLocalConnectionStateList[lcx].ToString() == "connected" && string.IsNullOrEmpty(strcheck) || aninfo.getLocalConnectionStateList[lcx].ToString() == "alerting")
+                            if (deviceInfo.getLocalConnectionStateList[i].ToString() == "connected" && string.IsNullOrEmpty(strHeldCallId) || deviceInfo.getLocalConnectionStateList[i].ToString() == "alerting")
                             {
                                 strSend = "getThirdPartyCallController_OnSnapshotDeviceResponse sending another because all parties are not connected!";
 
-                                log("getThirdPartyCallController_OnSnapshotDeviceResponse (ii)" + aninfo.getConnectionId.getCallId.ToString(), "Debug");
+                                log("getThirdPartyCallController_OnSnapshotDeviceResponse (ii)" + deviceInfo.getConnectionId.getCallId.ToString(), "Debug");
                                 NameValueCollection parameters = new NameValueCollection();
-                                CallStateLocal = aninfo.getLocalConnectionStateList[lcx].ToString();
-                                parameters["CallID"] = aninfo.getConnectionId.getCallId.ToString();
+                                CallStateLocal = deviceInfo.getLocalConnectionStateList[i].ToString();
+                                parameters["CallID"] = deviceInfo.getConnectionId.getCallId.ToString();
                                 strSend = Jsonsend("OnSnapshotDevice", parameters);
                                 Task.Factory.StartNew(() =>
                                 {
                                     OnDMCCTextFrame(strSend);
                                 });
 
-                                DMCCGetStateAgent(AgentID, Extenstion);
+                                DMCCGetStateAgent(AgentID, Extension);
                             }
                         }
 
@@ -2161,7 +2144,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-                log("getThirdPartyCallController_OnSnapshotDeviceResponseErr " + Erro.Message.ToString(), "Error");
+                log("getThirdPartyCallController_OnSnapshotDeviceResponseErr " + Erro.Message, "Error");
             }
         }
         #endregion
@@ -2507,7 +2490,7 @@ namespace VelreRa.Avaya
 
                // The TCP probe only accepts an IP literal. A host name makes Connect return false,
                // which sends the code to the second config.
-               if (Connect(AESServer, Convert.ToInt32(AESPort)))
+               if (Connect(AESServer, AESPort))
                 {
                     // The arguments 5 and 180 are passed unchanged to the SDK, together with the
                     // CSTA ed3 priv9 protocol and the two trailing flags. A -1 return means the
@@ -2579,7 +2562,7 @@ namespace VelreRa.Avaya
                         MatrizTransf = "[" + MatrizTransf + "]";
                     }
 
-                    if (Connect(AESServer, Convert.ToInt32(AESPort)))
+                    if (Connect(AESServer, AESPort))
                     {
                         int StartAppSessionResult = serviceProvider.StartApplicationSession(AESServer, AESPort, ApplicationName, AESLogin, AESPassword, 5, 180, "http://www.ecma-international.org/standards/ecma-323/csta/ed3/priv9", false, null, true, true);
                         if (StartAppSessionResult == -1)
@@ -2640,7 +2623,7 @@ namespace VelreRa.Avaya
             log("DMCCLogin (1) >> AgentID[" + strAgentID + "] Extenstion [" + strExtension + "] ", "Debug");
 
             AgentID = strAgentID;
-            Extenstion = strExtension;
+            Extension = strExtension;
             Password = strPassword;
             SessionID = strSessionID;
 
@@ -2765,8 +2748,6 @@ namespace VelreRa.Avaya
                 log("DMCCLogout <<", "Debug");
 
                 loggedOnState = "false";
-
-                loggedOnState = "false";
                 agentState = "agentNull";
                 talkState = "";
                 workMode = "";
@@ -2783,8 +2764,7 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Jsonreturn("-1", Erro.Message, "CSTAErrorCode");
-                log("DMCCLogoutErr >> " + Erro.Message.ToString(), "Debug");
+                log("DMCCLogoutErr >> " + Erro.Message, "Debug");
                 return -1;
             }
 
@@ -2839,10 +2819,10 @@ namespace VelreRa.Avaya
                 setAgentStateParameters.EnablePending = true;
                 setAgentStateParameters.WorkMode = global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.WorkMode.AWM_UNDEFINED;
                 setAgentStateParameters.RequestedAgentState = global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.RequestedAgentState.AAS_WORK_NOT_READY;
-                setAgentStateParameters.Device = Extenstion + ":" + cmName + ":" + cmIpAddr + ":0";
+                setAgentStateParameters.Device = Extension + ":" + cmName + ":" + cmIpAddr + ":0";
                 int result = serviceProvider.getThirdPartyCallController.SetAgentState(setAgentStateParameters, userData);
 
-                string strLOG = "DMCCCallbackPause [" + AgentID + "] Extension [" + Extenstion + "]";
+                string strLOG = "DMCCCallbackPause [" + AgentID + "] Extension [" + Extension + "]";
 
                 log("DMCCCallbackPause [" + result.ToString() + "] " + strLOG, "Debug");
 
@@ -2885,11 +2865,9 @@ namespace VelreRa.Avaya
                     setAgentStateParameters.WorkMode = global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.WorkMode.AWM_AUTO_IN;
                     setAgentStateParameters.RequestedAgentState = global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.RequestedAgentState.AAS_READY;
                 }
-                setAgentStateParameters.Device = Extenstion + ":" + cmName + ":" + cmIpAddr + ":0";
+                setAgentStateParameters.Device = Extension + ":" + cmName + ":" + cmIpAddr + ":0";
 
                 serviceProvider.getThirdPartyCallController.SetAgentState(setAgentStateParameters, userData);
-
-                string strLOG = "DMCCCallbackCancel [" + AgentID + "] Extension [" + Extenstion + "]";
 
 
                 blnCallbackStart = false;
@@ -2946,8 +2924,6 @@ namespace VelreRa.Avaya
                 setAgentStateParameters.Device = strExtension + ":" + cmName + ":" + cmIpAddr + ":0";
                 serviceProvider.getThirdPartyCallController.SetAgentState(setAgentStateParameters, userData);
 
-                string strLOG = "DMCCPause [" + strAgentID + "] Extension [" + strExtension + "]";
-
                 _intPauseReason = intPauseReason;
 
                 return 0;
@@ -3001,8 +2977,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCHoldErr [" + strAgentID + "] Extension [" + strExtension + "] " + result, "Error");
+                string strError = Erro.Message;
+                log("DMCCHoldErr [" + strAgentID + "] Extension [" + strExtension + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3041,8 +3017,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCRetrieveErr [" + strAgentID + "] Extension [" + strExtension + "] " + result, "Error");
+                string strError = Erro.Message;
+                log("DMCCRetrieveErr [" + strAgentID + "] Extension [" + strExtension + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3096,8 +3072,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCHangupErr [" + strAgentID + "] Extension [" + strExtension + "] " + result, "Error");
+                string strError = Erro.Message;
+                log("DMCCHangupErr [" + strAgentID + "] Extension [" + strExtension + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3124,8 +3100,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCGetStateAgentErr [" + strAgentID + "] Extension [" + strExtension + "]-[" + result + "]", "Error");
+                string strError = Erro.Message;
+                log("DMCCGetStateAgentErr [" + strAgentID + "] Extension [" + strExtension + "]-[" + strError + "]", "Error");
 
                 loggedOnState = "false";
                 agentState = "agentNull";
@@ -3170,8 +3146,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCCallbackErr Extension [" + strExtension + "] Destination [" + strDestination + "] " + result, "Error");
+                string strError = Erro.Message;
+                log("DMCCCallbackErr Extension [" + strExtension + "] Destination [" + strDestination + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3192,8 +3168,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCMakeCallErr Extension [" + strExtension + "] Destination [" + strDestination + "] " + result, "Errpr");
+                string strError = Erro.Message;
+                log("DMCCMakeCallErr Extension [" + strExtension + "] Destination [" + strDestination + "] " + strError, "Errpr");
                 return -1;
             }
         }
@@ -3204,7 +3180,7 @@ namespace VelreRa.Avaya
         /// callback VDN gets "D" plus the AgentID appended. An empty VDN setting matches every
         /// destination, because IndexOf of an empty string returns 0.
         /// </summary>
-        public int DMCCConsultationCall(string ActiveCallCallId, string strExtension, string strDestination, string strUUI)
+        public int DMCCConsultationCall(string strCallID, string strExtension, string strDestination, string strUUI)
         {
             try
             {
@@ -3225,7 +3201,7 @@ namespace VelreRa.Avaya
                 // this value.
                 HeldCallDeviceId = strExtension + ":" + cmName + ":" + cmIpAddr + ":0";
                 string strCalledParty = strDestination + ":" + cmName + ":" + cmIpAddr + ":0";
-                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ConsultationCallOptions holdFlag =
+                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ConsultationCallOptions consultationOptions =
                     global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ConsultationCallOptions.COC_NORMAL;
 
                 global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ConsultationCallParameters consultationCallParameters =
@@ -3235,12 +3211,12 @@ namespace VelreRa.Avaya
 
                 global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.ConsultationCallPrivateData consultationCallPrivateData = null;
 
-                consultationCallParameters.existingCall = new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(HeldCallDeviceId, ActiveCallCallId);
+                consultationCallParameters.existingCall = new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(HeldCallDeviceId, strCallID);
                 consultationCallParameters.consultedDevice = strCalledParty;
                 consultationCallParameters.priorityCall = false;
                 consultationCallParameters.userData = userData;
                 consultationCallParameters.consultationCallPrivateData = consultationCallPrivateData;
-                consultationCallParameters.consultationCallOptions = holdFlag;
+                consultationCallParameters.consultationCallOptions = consultationOptions;
 
 
                 int result =
@@ -3252,9 +3228,9 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                OnDMCCTextFrame(result);
-                log("DMCCConsultationCallErr Extension [" + strExtension + "] Destination [" + strDestination + "]  UUI [" + strTransferUUI + "]" + result, "Error");
+                string strError = Erro.Message;
+                OnDMCCTextFrame(strError);
+                log("DMCCConsultationCallErr Extension [" + strExtension + "] Destination [" + strDestination + "]  UUI [" + strTransferUUI + "]" + strError, "Error");
                 return -1;
             }
         }
@@ -3268,23 +3244,23 @@ namespace VelreRa.Avaya
             try
             {
 
-                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier PartyAremoteId =
+                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier activeCall =
                         new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(HeldCallDeviceId, ActiveCallCallId);
 
-                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier PartyBremoteId =
+                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier heldCall =
                         new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(HeldCallDeviceId, HeldCallCallId);
 
                 int result =
-                        this.serviceProvider.getThirdPartyCallController.TransferCall(PartyBremoteId, PartyAremoteId, null);
+                        this.serviceProvider.getThirdPartyCallController.TransferCall(heldCall, activeCall, null);
 
                 return 0;
             }
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                OnDMCCTextFrame(result);
-                log("DMCCTransferErr ActiveCallDeviceId [" + ActiveCallDeviceId + "] HeldCallDeviceId [" + HeldCallDeviceId + "] " + result, "Error");
+                string strError = Erro.Message;
+                OnDMCCTextFrame(strError);
+                log("DMCCTransferErr ActiveCallDeviceId [" + ActiveCallDeviceId + "] HeldCallDeviceId [" + HeldCallDeviceId + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3298,14 +3274,14 @@ namespace VelreRa.Avaya
         {
             try
             {
-                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier PartyAremoteId =
+                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier activeCall =
                                 new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(HeldCallDeviceId, ActiveCallCallId);
 
-                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier PartyBremoteId =
+                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier heldCall =
                         new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(HeldCallDeviceId, HeldCallCallId);
 
                 int result =
-                           this.serviceProvider.getThirdPartyCallController.ConferenceCall(PartyAremoteId, PartyBremoteId, null);
+                           this.serviceProvider.getThirdPartyCallController.ConferenceCall(activeCall, heldCall, null);
 
                 blnConferenceStart = true;
 
@@ -3314,9 +3290,9 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                OnDMCCTextFrame(result);
-                log("DMCCConferenceErr ActiveCallDeviceId [" + ActiveCallDeviceId + "] HeldCallDeviceId [" + HeldCallDeviceId + "] " + result, "Error");
+                string strError = Erro.Message;
+                OnDMCCTextFrame(strError);
+                log("DMCCConferenceErr ActiveCallDeviceId [" + ActiveCallDeviceId + "] HeldCallDeviceId [" + HeldCallDeviceId + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3336,8 +3312,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCCallInformationErr Extension [" + strExtension + "] " + result, "Error");
+                string strError = Erro.Message;
+                log("DMCCCallInformationErr Extension [" + strExtension + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3346,7 +3322,7 @@ namespace VelreRa.Avaya
         /// <summary>
         /// Sends the given call straight to the destination, without a consultation step.
         /// </summary>
-        public int DMCCTransferCallSingle(string ActiveCallCallId, string strExtension, string strDestination)
+        public int DMCCTransferCallSingle(string strCallID, string strExtension, string strDestination)
         {
             try
             {
@@ -3355,13 +3331,13 @@ namespace VelreRa.Avaya
                 string strCalledParty = strDestination + ":" + cmName + ":" + cmIpAddr + ":0";
 
 
-                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier callA =
-                          new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(ActiveCallDeviceId, ActiveCallCallId);
+                global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier activeCall =
+                          new global::Avaya.ApplicationEnablement.DMCC.ThirdPartyCallController.CallIdentifier(ActiveCallDeviceId, strCallID);
 
 
 
                 int result =
-                           this.serviceProvider.getThirdPartyCallController.SingleStepTransferCall(callA, strCalledParty, null);
+                           this.serviceProvider.getThirdPartyCallController.SingleStepTransferCall(activeCall, strCalledParty, null);
 
 
                 return 0;
@@ -3369,8 +3345,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCTransferCallSingleErr Extension [" + strExtension + "] Destination [" + strDestination + "] " + result, "Error");
+                string strError = Erro.Message;
+                log("DMCCTransferCallSingleErr Extension [" + strExtension + "] Destination [" + strDestination + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3392,8 +3368,8 @@ namespace VelreRa.Avaya
             catch (Exception Erro)
             {
 
-                string result = Erro.Message;
-                log("DMCCEndWrapupErr CN [" + strCN + "] Ticket Number [" + strticketnumber + "] " + result, "Error");
+                string strError = Erro.Message;
+                log("DMCCEndWrapupErr CN [" + strCN + "] Ticket Number [" + strticketnumber + "] " + strError, "Error");
                 return -1;
             }
         }
@@ -3418,11 +3394,9 @@ namespace VelreRa.Avaya
                 {
                     for (int i = 0; i < strDecode.Length / 2; i++)
                     {
-                        int count = Convert.ToInt32(strDecode.Substring(i * 2, 2));
-                        string SKCrlt = strDecode.Substring(i, 2);
-                        string Crlt = Convert.ToChar(count).ToString();
-                        string CrltAscii = Convert.ToString(count).ToString();
-                        sReturn = sReturn + Crlt;
+                        int charCode = Convert.ToInt32(strDecode.Substring(i * 2, 2));
+                        string strChar = Convert.ToChar(charCode).ToString();
+                        sReturn = sReturn + strChar;
                     }
                     // The second step reads hex pairs, so it needs an even number of characters
                     // from the first step.
@@ -3469,7 +3443,6 @@ namespace VelreRa.Avaya
         /// </summary>
         public string ToolbarDisplay()
         {
-            string result;
             NameValueCollection parameters = new NameValueCollection();
             try
             {
@@ -3691,7 +3664,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception Erro)
             {
-                log("ToolbarDisplay " + Erro.Message.ToString(), "Debug");
+                log("ToolbarDisplay " + Erro.Message, "Debug");
 
             }
             string strTemp = Jsonsend("OnGetAgentState", parameters);
@@ -3700,8 +3673,7 @@ namespace VelreRa.Avaya
             // texts so they reach the page as real JSON arrays.
             strTemp = strTemp.Replace("\"[{", "[{");
             strTemp = strTemp.Replace("}]\"", "}]");
-            result = strTemp;
-            return result;
+            return strTemp;
         }
 
         /// <summary>
@@ -3735,29 +3707,29 @@ namespace VelreRa.Avaya
         /// </summary>
         private bool Connect(String server, int port)
         {
-            bool Response = false;
-            IPAddress res;
+            bool reachable = false;
+            IPAddress ipAddress;
 
             try
             {
-                bool sResult = IPAddress.TryParse(server, out res); 
-                if (sResult)
+                bool isIpAddress = IPAddress.TryParse(server, out ipAddress); 
+                if (isIpAddress)
                 {
 
                     TcpClient tcpClient = new TcpClient(server, port);
-                    if (tcpClient.Connected) Response = true;
+                    if (tcpClient.Connected) reachable = true;
                     tcpClient.Close();
                     
                 }
-                return Response;
+                return reachable;
             }
             catch (ArgumentNullException e)
             {
-                return Response;
+                return reachable;
             }
             catch (SocketException e)
             {
-                return Response;
+                return reachable;
             }
         }
         #endregion
