@@ -70,8 +70,7 @@ namespace VelreRa
                 //SessionID
                 SessionID = OperationContext.Current.SessionId;
 
-                string strSessionInfo = "";
-                strSessionInfo = "SessionID: " + SessionID;
+                string strSessionInfo = "SessionID: " + SessionID;
 
                 MessageProperties mpConn = operationContext.IncomingMessageProperties;
                 RemoteEndpointMessageProperty endpointProperty = mpConn[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
@@ -120,7 +119,7 @@ namespace VelreRa
             }
             catch (Exception e)
             {
-                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("WebSocketServiceErr " + e.Message.ToString(), "Debug");
+                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("WebSocketServiceErr " + e.Message, "Debug");
             }
         }
 
@@ -213,7 +212,7 @@ namespace VelreRa
 
                 //Texto
                 String origin = context.Origin;
-                String reqHostName = context.RequestUri.PathAndQuery.ToString();
+                String reqHostName = context.RequestUri.PathAndQuery;
 
                 string inputContent = String.Empty;
 
@@ -238,8 +237,8 @@ namespace VelreRa
                     // frame fails on the null Instance.
                     if(!String.IsNullOrEmpty(queryString["Instance"]))
                       {
-                        str = str + queryString["Instance"].ToString();
-                          Instance = queryString["Instance"].ToString();
+                        str = str + queryString["Instance"];
+                          Instance = queryString["Instance"];
 
                           if (Instance.ToUpper() == "AVAYA" && CTIAvaya == null)
                           {
@@ -337,7 +336,7 @@ namespace VelreRa
             catch (Exception e)
             {
               
-               VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("ReceiveErr [" + e.Message.ToString() + "]", "Debug");
+               VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("ReceiveErr [" + e.Message + "]", "Debug");
                
                 //Limpa
                 operationContext.Channel.Opened -= Channel_Opened;
@@ -382,7 +381,7 @@ namespace VelreRa
             }
             catch (Exception e)
             {
-                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("CreateMessageErr [" + e.Message.ToString() + "]", "Debug");
+                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("CreateMessageErr [" + e.Message + "]", "Debug");
                 return null;
             }
         }

@@ -53,13 +53,13 @@ namespace VelreRa.Avaya
         /// </summary>
         public int tryKeepAlive { get; set; } = 0;
 
-        public void log(String logMessagex)
+        public void log(String logMessage)
         {
-            String SessionIDx = "";
+            String sessionTag = "";
             // Only the text after "id=" is logged as the session tag. For "ws?id=ab12" this logs
             // "ab12". If "id=" is absent or at position 0, the tag is empty.
-            if (SessionID.IndexOf("id=") > 0) SessionIDx = SessionID.Substring(SessionID.IndexOf("id=") + 3, SessionID.Length - (SessionID.IndexOf("id=") + 3));
-            BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + SessionIDx + "]" + logMessagex, "Debug");
+            if (SessionID.IndexOf("id=") > 0) sessionTag = SessionID.Substring(SessionID.IndexOf("id=") + 3, SessionID.Length - (SessionID.IndexOf("id=") + 3));
+            BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "-" + sessionTag + "]" + logMessage, "Debug");
         }
         public IWebSocketServiceCallback callback = null;    
 
@@ -113,9 +113,9 @@ namespace VelreRa.Avaya
                     var converter = new ExpandoObjectConverter();
                     // This builds a callbackcancel with an empty reason. cticallbackcancel turns
                     // an empty reason into "MaxTries".
-                    string jsonx = "{\"type\":\"callbackcancel\",\"reason\":\"\"}";
-                    dynamic z = JsonConvert.DeserializeObject<ExpandoObject>(jsonx, converter);
-                    cticallbackcancel(z);
+                    string strCallbackCancel = "{\"type\":\"callbackcancel\",\"reason\":\"\"}";
+                    dynamic input = JsonConvert.DeserializeObject<ExpandoObject>(strCallbackCancel, converter);
+                    cticallbackcancel(input);
                     ctigetstateagent("CTIGETSTATEAGENT");
                 }
                 else
@@ -168,84 +168,84 @@ namespace VelreRa.Avaya
                 if (string.IsNullOrWhiteSpace(message)) return;
 
                 var converter = new ExpandoObjectConverter();
-                dynamic z = JsonConvert.DeserializeObject<ExpandoObject>(message, converter);
+                dynamic json = JsonConvert.DeserializeObject<ExpandoObject>(message, converter);
 
-                // The "type" field selects the command. An unknown type leaves X empty, so nothing
+                // The "type" field selects the command. An unknown type leaves retorno empty, so nothing
                 // is sent back.
-                var ctifunctions = (string)z.type;
-                var X = string.Empty;
+                var ctifunctions = (string)json.type;
+                var retorno = string.Empty;
                 switch (ctifunctions)
                 {
 
                     case "login":
-                        X = ctilogin(z);
+                        retorno = ctilogin(json);
                         break;
 
                     case "logout":
-                        X = ctilogout(z);
+                        retorno = ctilogout(json);
                         break;
 
                     case "ready":
-                        X = ctiready(z);
+                        retorno = ctiready(json);
                         break;
 
                     case "pause":
-                        X = ctipause(z);
+                        retorno = ctipause(json);
                         break;
 
                     case "answer":
-                        X = ctianswer(z);
+                        retorno = ctianswer(json);
                         break;
 
                     case "hangup":
-                        X = ctihangup(z);
+                        retorno = ctihangup(json);
                         break;
 
                     case "hold":
-                        X = ctihold(z);
+                        retorno = ctihold(json);
                         break;
 
                     case "retrieve":
-                        X = ctiretrieve(z);
+                        retorno = ctiretrieve(json);
                         break;
 
                     case "makecall":
-                        X = ctimakecall(z);
+                        retorno = ctimakecall(json);
                         break;
 
                     case "transfercall":
-                        X = ctitransfercall(z);
+                        retorno = ctitransfercall(json);
                         break;
 
                     case "consultationcall":
-                        X = cticonsultationcall(z);
+                        retorno = cticonsultationcall(json);
                         break;
 
                     case "conference":
-                        X = cticonference(z);
+                        retorno = cticonference(json);
                         break;
 
                     case "endwrapup":
-                        X = ctiendwrapup(z);
+                        retorno = ctiendwrapup(json);
                         break;
 
                     case "callbackstart":
-                        X = cticallbackstart(z);
+                        retorno = cticallbackstart(json);
                         break;
 
                     case "callbackcancel":
-                        X = cticallbackcancel(z);
+                        retorno = cticallbackcancel(json);
                         break;
 
                     case "acrsendtag":
-                        X = ctisendtag(z);
+                        retorno = ctisendtag(json);
                         break;
                 }
 
-                if (!string.IsNullOrWhiteSpace(X))
+                if (!string.IsNullOrWhiteSpace(retorno))
                 {
-                    log(X);
-                    callback.Send(CreateMessage(X));
+                    log(retorno);
+                    callback.Send(CreateMessage(retorno));
                 }
             }
             catch (Exception e)
@@ -898,22 +898,22 @@ namespace VelreRa.Avaya
         {
             try
             {                
-                String jsonout = e.Text.ToString();
+                String jsonout = e.Text;
                 log(jsonout);
 
                 if (string.IsNullOrWhiteSpace(jsonout)) return;
 
                 var converter = new ExpandoObjectConverter();
-                dynamic z = JsonConvert.DeserializeObject<ExpandoObject>(jsonout, converter);
+                dynamic json = JsonConvert.DeserializeObject<ExpandoObject>(jsonout, converter);
 
                 string DeviceID = "";
                 string ANI = "";
 
-                foreach (KeyValuePair<string, object> x in z)
+                foreach (KeyValuePair<string, object> entry in json)
                 {
 
-                    string key = x.Key;
-                    string value = x.Value as string;
+                    string key = entry.Key;
+                    string value = entry.Value as string;
 
                     // Any event that carries a CallID replaces the current one. Later answer, hold
                     // and hangup commands act on the most recent call.
@@ -925,7 +925,7 @@ namespace VelreRa.Avaya
                 // This builds the key used to look up caller context. ANI "5511" and device "200"
                 // give "5511_200". If either is missing, that side is empty, for example "_200".
                 string UniqueID = ANI + '_' + DeviceID;
-                var type = (string)z.type;
+                var type = (string)json.type;
 
                 // OnSetAgentState is never forwarded. OnGetAgentState is forwarded only when its
                 // text is not already contained in the last one sent. OnResetApplicationSession is
@@ -1030,11 +1030,11 @@ namespace VelreRa.Avaya
             }
             catch (Exception dmccex)
             {                
-                string errodmccuf = dmccex.Message.ToString();
-                log("DMCCClient_ErrDMCCTextFrame " + dmccex.Message.ToString());
+                string strError = dmccex.Message;
+                log("DMCCClient_ErrDMCCTextFrame " + dmccex.Message);
                 // These messages come from a closed WCF channel. Clearing isRunning lets the
                 // keepalive timer shut itself down.
-                if (errodmccuf.Contains("cannot be used for communication because it has been Aborted") || errodmccuf.Contains("System.ServiceModel.Channels.ServiceChannel"))
+                if (strError.Contains("cannot be used for communication because it has been Aborted") || strError.Contains("System.ServiceModel.Channels.ServiceChannel"))
                 {
                     isRunning = false;
                 }
@@ -1063,13 +1063,11 @@ namespace VelreRa.Avaya
         }
         private void UpdateMailings(object obj)
         {
-            UpdateMailingParameters x = new UpdateMailingParameters();
             UpdateMailingParameters input = (UpdateMailingParameters)obj;
         }
 
         private void UpdateSessionDB(object obj)
         {
-            UpdateSessionParameters x = new UpdateSessionParameters();
             UpdateSessionParameters input = (UpdateSessionParameters)obj;
 
             objDB.UpdateSessionDB(input.AgentID, input.SessionID, input.CTI, input.CallID, input.message);
@@ -1109,7 +1107,7 @@ namespace VelreRa.Avaya
             catch (Exception exp)
             {
                 // On failure this returns null, and callers pass that straight to callback.Send.
-                log("CreateMessageErr " + exp.Message.ToString());
+                log("CreateMessageErr " + exp.Message);
                 return null;
             }
         }
@@ -1121,7 +1119,7 @@ namespace VelreRa.Avaya
             try
             {
 
-                string baseDirectory = System.IO.Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.ToString());
+                string baseDirectory = System.IO.Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
                 string configFile = baseDirectory + @"\config.json";
                 using (StreamReader reader = new StreamReader(configFile))
                 {
@@ -1140,7 +1138,7 @@ namespace VelreRa.Avaya
             }
             catch (Exception e)
             {
-                log("readMatrizErr " + e.Message.ToString());
+                log("readMatrizErr " + e.Message);
             }
 
             return configvalue;

@@ -46,7 +46,7 @@ namespace VelreRa.DB
             }
             catch (Exception sessionaddErr)
             {
-                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] SessionAddErr >> Login ID: " + AgentID + " - " + sessionID + " - " + CTI + sessionaddErr.Message.ToString(), "Debug");
+                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] SessionAddErr >> Login ID: " + AgentID + " - " + sessionID + " - " + CTI + sessionaddErr.Message, "Debug");
             }
         }
 
@@ -58,7 +58,7 @@ namespace VelreRa.DB
             }
             catch (Exception sessionremoveErr)
             {
-                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] SessionRemoveErr >> Login ID: " + AgentID + " - " + sessionID + " - " + CTI + " " + sessionremoveErr.Message.ToString(), "Debug");
+                VelreRaLog.BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] SessionRemoveErr >> Login ID: " + AgentID + " - " + sessionID + " - " + CTI + " " + sessionremoveErr.Message, "Debug");
             }
         }
 
@@ -79,7 +79,7 @@ namespace VelreRa.DB
 
                         foreach (KeyValuePair<string, dynamic> entity in data)
                         {
-                            if (entity.Key.ToString().ToUpper() != "PROESA_SCRIPT")
+                            if (entity.Key.ToUpper() != "PROESA_SCRIPT")
                             {
                                 dynamic colunas = entity.Value;
                                 string cols = "INSERT INTO proesa (";
@@ -94,11 +94,11 @@ namespace VelreRa.DB
 
                                 foreach (KeyValuePair<string, dynamic> col in colunas)
                                 {
-                                    string colName = col.Key.ToString().Replace("\"", "\"\"");
+                                    string colName = col.Key.Replace("\"", "\"\"");
 
                                     cols += "\"" + colName + "\"" + ",";
 
-                                    if (col.Key.ToString() == "ECM_BODY_VALUE" && col.Value.ToString() == "aboDESLOGAR") //COMPLETEWORK POP-UP DESLOGAR MENSAGEM (Se clicar em fechar, já vai desconectar e cair na tela de login)
+                                    if (col.Key == "ECM_BODY_VALUE" && col.Value.ToString() == "aboDESLOGAR") //COMPLETEWORK POP-UP DESLOGAR MENSAGEM (Se clicar em fechar, já vai desconectar e cair na tela de login)
                                     {
                                         Thread.Sleep(1000);
                                         var srv = Entities.inicia;
@@ -111,7 +111,7 @@ namespace VelreRa.DB
                                     values.Add(valColumn);
                                     vals += paramName + ",";
 
-                                    if (col.Key.ToString().ToUpper() != "CALL_ID") valsup += "\"" + colName + "\"" + "=" + paramName + ",";
+                                    if (col.Key.ToUpper() != "CALL_ID") valsup += "\"" + colName + "\"" + "=" + paramName + ",";
                                 }
 
                                 cols = cols.TrimEnd(',');
@@ -221,9 +221,9 @@ namespace VelreRa.DB
                             }
                         }
                     }
-                    catch (Exception unhaHashErr)
+                    catch (Exception insertErr)
                     {
-                        BeldevelCTIServiceLog.LogWS.LogMessageToFile(unhaHashErr.ToString(), "Debug");
+                        BeldevelCTIServiceLog.LogWS.LogMessageToFile(insertErr.ToString(), "Debug");
                     }
 
                     cleanDB();
@@ -231,7 +231,7 @@ namespace VelreRa.DB
             }
             catch (Exception updatedbErr)
             {
-                BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] UpdateSessionDBErr >> Login ID: " + AgentID + " - " + sessionID + " - " + CTI + " " + updatedbErr.Message.ToString(), "Debug");
+                BeldevelCTIServiceLog.LogWS.LogMessageToFile("[" + AgentID + "] UpdateSessionDBErr >> Login ID: " + AgentID + " - " + sessionID + " - " + CTI + " " + updatedbErr.Message, "Debug");
             }
         }
 
