@@ -45,22 +45,22 @@ namespace VelreRa
                 {
 
                     log4net.Config.XmlConfigurator.Configure();
-                    log4net.ILog logSIP = log4net.LogManager.GetLogger("VelreRa");
+                    log4net.ILog logger = log4net.LogManager.GetLogger("VelreRa");
 
                     // The prefix tags every line of this logger with the service version.
                     string logMsg = "v2.46 " + msg;
 
                     if (typelog == "Debug")
                     {
-                        logSIP.Debug(logMsg);
+                        logger.Debug(logMsg);
                     }
                     else if (typelog == "Info")
                     {
-                        logSIP.Info(logMsg);
+                        logger.Info(logMsg);
                     }
                     else
                     {
-                        logSIP.Error(logMsg);
+                        logger.Error(logMsg);
                     }
                 }
 
@@ -208,18 +208,18 @@ namespace VelreRa
             {
 
                 log4net.Config.XmlConfigurator.Configure();
-                log4net.ILog logSIP = log4net.LogManager.GetLogger("BeldevelMsg");
+                log4net.ILog logger = log4net.LogManager.GetLogger("BeldevelMsg");
 
                 // Only "Debug" and "Error" are written; any other typelog is dropped silently.
                 string logMsg = "v2.33 " + msg;
 
                 if (typelog == "Debug")
                 {
-                    logSIP.Debug(logMsg);
+                    logger.Debug(logMsg);
                 }
                 else if (typelog == "Error")
                 {
-                    logSIP.Error(logMsg);
+                    logger.Error(logMsg);
                 }
             }
 
