@@ -170,8 +170,8 @@ namespace VelreRa.Avaya
                 var converter = new ExpandoObjectConverter();
                 dynamic json = JsonConvert.DeserializeObject<ExpandoObject>(message, converter);
 
-                // The "type" field selects the command. An unknown type leaves retorno empty, so nothing
-                // is sent back.
+                // The "type" field selects the command. An unknown type leaves retorno empty, so
+                // nothing is sent back.
                 var ctifunctions = (string)json.type;
                 var retorno = string.Empty;
                 switch (ctifunctions)
